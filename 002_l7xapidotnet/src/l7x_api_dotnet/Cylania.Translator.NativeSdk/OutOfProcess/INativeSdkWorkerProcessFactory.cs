@@ -1,0 +1,6 @@
+namespace Cylania.Translator.NativeSdk.OutOfProcess;
+
+internal interface INativeSdkWorkerProcessFactory
+{
+    INativeSdkWorkerProcess Start(string pipeName);
+}

@@ -1,0 +1,5 @@
+using Cylania.Translator.Domain.Enums;
+
+namespace Cylania.Translator.Domain.Capabilities;
+
+public record CapabilityProviderDescriptor(CapabilityProviderKind Kind, HashSet<FeatureKind> SupportedFeatures);

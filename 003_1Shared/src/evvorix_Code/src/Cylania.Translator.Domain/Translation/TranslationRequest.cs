@@ -1,0 +1,5 @@
+using Cylania.Translator.Domain.Enums;
+
+namespace Cylania.Translator.Domain.Translation;
+
+public record TranslationRequest(string Text, LanguagePair Pair, CapabilityProviderKind? PreferredProviderKind = null);

@@ -1,0 +1,3 @@
+namespace Cylania.Translator.Application.Contracts.Billing;
+
+public sealed record StorePlan(StorePlanKind Kind, string ProductId, string FormattedPrice);

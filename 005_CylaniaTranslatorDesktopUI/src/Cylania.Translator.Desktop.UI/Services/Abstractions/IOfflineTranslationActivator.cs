@@ -1,0 +1,6 @@
+namespace Cylania.Translator.Desktop.UI.Services.Abstractions;
+
+public interface IOfflineTranslationActivator
+{
+    Task<bool> TryActivateAsync(bool openSettingsOnMissingModels, CancellationToken ct = default);
+}

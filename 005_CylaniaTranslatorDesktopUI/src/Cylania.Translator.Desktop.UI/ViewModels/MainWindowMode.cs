@@ -1,0 +1,9 @@
+namespace Cylania.Translator.Desktop.UI.ViewModels;
+
+public enum MainWindowMode
+{
+    Text,
+    File,
+    Image,
+    Web
+}

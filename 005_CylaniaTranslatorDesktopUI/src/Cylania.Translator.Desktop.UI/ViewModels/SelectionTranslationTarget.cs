@@ -1,0 +1,7 @@
+namespace Cylania.Translator.Desktop.UI.ViewModels;
+
+public enum SelectionTranslationTarget
+{
+    PopupWindow,
+    MainWindow
+}
