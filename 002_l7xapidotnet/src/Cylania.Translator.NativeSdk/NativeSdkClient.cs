@@ -13,7 +13,7 @@ namespace Cylania.Translator.NativeSdk;
 /// lock. Instances are meant to be long-lived — do not create a new client per request,
 /// and call <see cref="Dispose"/> when the client is no longer needed.
 /// </summary>
-public sealed class NativeSdkClient : INativeSdkTranslator
+public sealed class NativeSdkClient : INativeSdkTranslator, IDisposable
 {
     private readonly NativeSdkOptions _options;
     private readonly ILogger<NativeSdkClient> _logger;

@@ -32,7 +32,7 @@ public sealed class OfflineLanguageCatalogRefreshService
     /// </summary>
     public async Task RefreshIfOfflineAsync()
     {
-        if (_workspaceState.ActiveProviderKind != CapabilityProviderKind.Offline)
+        if (_workspaceState.ActiveProviderKind != CapabilityProviderKind.SdkApi)
         {
             return;
         }
@@ -41,7 +41,7 @@ public sealed class OfflineLanguageCatalogRefreshService
         try
         {
             // Re-check inside the gate: the provider may have changed while waiting.
-            if (_workspaceState.ActiveProviderKind != CapabilityProviderKind.Offline)
+            if (_workspaceState.ActiveProviderKind != CapabilityProviderKind.SdkApi)
             {
                 return;
             }

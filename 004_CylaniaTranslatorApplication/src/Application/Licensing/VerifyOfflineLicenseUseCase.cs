@@ -5,7 +5,6 @@ using Cylania.Translator.Application.Contracts.Platform;
 using Cylania.Translator.Application.Models;
 using Cylania.Translator.Application.Translation;
 using Cylania.Translator.Domain.Enums;
-using Cylania.Translator.Domain.Languages;
 using Cylania.Translator.Domain.Translation;
 
 namespace Cylania.Translator.Application.Licensing;
@@ -96,7 +95,7 @@ public sealed class VerifyOfflineLicenseUseCase
             : candidate;
 
         return new LanguagePair(
-            new Language(source, source, source, InSourceLanguageList: true, IsSourceAutoDetect: false),
-            new Language(target, target, target, InSourceLanguageList: true, IsSourceAutoDetect: false));
+            new Language(source, source, source, true, false),
+            new Language(target, target, target, true, false));
     }
 }

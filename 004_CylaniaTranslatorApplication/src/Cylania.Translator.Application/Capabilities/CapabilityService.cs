@@ -69,11 +69,11 @@ internal sealed class CapabilityService : ICapabilityService, IDisposable
         var providers = new List<CapabilityProviderDescriptor>
         {
             new(CapabilityProviderKind.CloudApi, "cloud_api", _delivery.CloudFeaturesEnabled, "Cloud API"),
-            new(CapabilityProviderKind.OsProvider, "os_tts", _speech.IsSupported, "Text-to-Speech"),
-            new(CapabilityProviderKind.OsProvider, "os_stt", _stt.IsSupported, "Speech-to-Text"),
-            new(CapabilityProviderKind.OsProvider, "os_ocr", _ocr.IsSupported, "OCR"),
+            new(CapabilityProviderKind.OsPlatform, "os_tts", _speech.IsSupported, "Text-to-Speech"),
+            new(CapabilityProviderKind.OsPlatform, "os_stt", _stt.IsSupported, "Speech-to-Text"),
+            new(CapabilityProviderKind.OsPlatform, "os_ocr", _ocr.IsSupported, "OCR"),
         };
-        var mode = _workspace.ActiveProviderKind == CapabilityProviderKind.OnDeviceEngine
+        var mode = _workspace.ActiveProviderKind == CapabilityProviderKind.SdkApi
             ? ConnectivityMode.Offline : ConnectivityMode.Online;
         return new CapabilitySnapshot(providers, mode, ent, _delivery.Class, _delivery.CloudFeaturesEnabled);
     }
@@ -84,44 +84,41 @@ internal sealed class CapabilityService : ICapabilityService, IDisposable
 
         return feature switch
         {
-            FeatureKind.Translation =>
+            FeatureKind.TextTranslation =>
                 Available(feature, snap.ActiveMode == ConnectivityMode.Offline
-                    ? CapabilityProviderKind.OnDeviceEngine : CapabilityProviderKind.CloudApi),
+                    ? CapabilityProviderKind.SdkApi : CapabilityProviderKind.CloudApi),
 
-            FeatureKind.Document =>
+            FeatureKind.FileTranslation =>
                 snap.Entitlement.CanTranslateDocuments
                     ? Available(feature, snap.ActiveMode == ConnectivityMode.Offline
-                        ? CapabilityProviderKind.OnDeviceEngine : CapabilityProviderKind.CloudApi)
-                    : Unavailable(feature, FeatureUnavailabilityReason.TierBlocked),
+                        ? CapabilityProviderKind.SdkApi : CapabilityProviderKind.CloudApi)
+                    : Unavailable(feature, FeatureUnavailabilityReason.RequiresSubscription),
 
-            FeatureKind.Camera =>
-                OsProviderAvailable("os_ocr") ? Available(feature, CapabilityProviderKind.OsProvider)
-                    : Unavailable(feature, FeatureUnavailabilityReason.ProviderUnavailable),
+            FeatureKind.ImageTranslation =>
+                OsProviderAvailable("os_ocr") ? Available(feature, CapabilityProviderKind.OsPlatform)
+                    : Unavailable(feature, FeatureUnavailabilityReason.NotSupportedOnPlatform),
 
-            FeatureKind.Microphone =>
-                OsProviderAvailable("os_stt") ? Available(feature, CapabilityProviderKind.OsProvider)
-                    : Unavailable(feature, FeatureUnavailabilityReason.ProviderUnavailable),
+            FeatureKind.SpeechToText =>
+                OsProviderAvailable("os_stt") ? Available(feature, CapabilityProviderKind.OsPlatform)
+                    : Unavailable(feature, FeatureUnavailabilityReason.NotSupportedOnPlatform),
 
-            FeatureKind.Speak =>
-                OsProviderAvailable("os_tts") ? Available(feature, CapabilityProviderKind.OsProvider)
-                    : Unavailable(feature, FeatureUnavailabilityReason.ProviderUnavailable),
+            FeatureKind.TextToSpeech =>
+                OsProviderAvailable("os_tts") ? Available(feature, CapabilityProviderKind.OsPlatform)
+                    : Unavailable(feature, FeatureUnavailabilityReason.NotSupportedOnPlatform),
 
-            FeatureKind.OfflineDownload =>
-                snap.Entitlement.CanDownloadModels ? Available(feature, CapabilityProviderKind.OnDeviceEngine)
-                    : Unavailable(feature, FeatureUnavailabilityReason.TierBlocked),
+            FeatureKind.Models or FeatureKind.OfflineTranslation =>
+                snap.Entitlement.CanDownloadModels ? Available(feature, CapabilityProviderKind.SdkApi)
+                    : Unavailable(feature, FeatureUnavailabilityReason.RequiresSubscription),
 
-            FeatureKind.OfflineDelete =>
-                snap.Entitlement.CanDownloadModels ? Available(feature, CapabilityProviderKind.OnDeviceEngine)
-                    : Unavailable(feature, FeatureUnavailabilityReason.TierBlocked),
 
-            FeatureKind.CloudQuota =>
+            FeatureKind.WebTranslation =>
                 snap.CloudFeaturesEnabled
                     ? snap.Entitlement.Tier == PublicUserTier.Subscribed
                         ? snap.ActiveMode == ConnectivityMode.Offline
-                            ? Unavailable(feature, FeatureUnavailabilityReason.ModeRestricted)
+                            ? Unavailable(feature, FeatureUnavailabilityReason.RequiresOnlineMode)
                             : Available(feature, CapabilityProviderKind.CloudApi)
-                        : Unavailable(feature, FeatureUnavailabilityReason.TierBlocked)
-                    : Unavailable(feature, FeatureUnavailabilityReason.DeliveryBlocked),
+                        : Unavailable(feature, FeatureUnavailabilityReason.RequiresSubscription)
+                    : Unavailable(feature, FeatureUnavailabilityReason.NotOfferedInThisDelivery),
 
             _ => Unavailable(feature, FeatureUnavailabilityReason.Unknown),
         };

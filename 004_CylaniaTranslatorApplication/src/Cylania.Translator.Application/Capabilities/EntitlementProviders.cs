@@ -23,7 +23,7 @@ public sealed class CloudEntitlementProvider : IEntitlementProvider, IDisposable
         _remoteConfigState.Changed += OnRemoteConfigChanged;
     }
 
-    public EntitlementSnapshot Build(UserProfile profile) => _limitsPolicy.BuildEntitlement(profile);
+    public EntitlementSnapshot Build(UserProfile? profile) => _limitsPolicy.BuildEntitlement(profile);
     public event EventHandler? Changed;
 
     public void Dispose()
@@ -47,16 +47,16 @@ public sealed class LicenseEntitlementProvider : IEntitlementProvider, IDisposab
         _license.Changed += OnLicenseChanged;
     }
 
-    public EntitlementSnapshot Build(UserProfile profile) =>
+    public EntitlementSnapshot Build(UserProfile? profile) =>
         _license.Current.IsConfigured
             ? new EntitlementSnapshot(
                 PublicUserTier.Subscribed,
-                DailyCloudCharLimit: 0,
+                MaxTextLength: 0,
                 CanTranslateDocuments: true,
                 CanDownloadModels: true)
             : new EntitlementSnapshot(
                 PublicUserTier.Guest,
-                DailyCloudCharLimit: 1500,
+                MaxTextLength: 1500,
                 CanTranslateDocuments: false,
                 CanDownloadModels: false);
 
@@ -88,7 +88,7 @@ public sealed class StoreEntitlementProvider : IEntitlementProvider, IDisposable
         _storeState.Changed += OnStoreChanged;
     }
 
-    public EntitlementSnapshot Build(UserProfile profile)
+    public EntitlementSnapshot Build(UserProfile? profile)
     {
         var accountEntitlement = _account.Build(profile);
         if (accountEntitlement.Tier == PublicUserTier.Subscribed) return accountEntitlement;

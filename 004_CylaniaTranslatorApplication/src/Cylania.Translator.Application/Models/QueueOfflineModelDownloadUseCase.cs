@@ -45,7 +45,7 @@ public sealed class QueueOfflineModelDownloadUseCase
         }
 
         var existingDownloadJob = _backgroundJobs.GetAll().FirstOrDefault(job =>
-            job.Kind == BackgroundJobKind.DownloadModels &&
+            job.Kind == BackgroundJobKind.ModelDownload &&
             job.Status is BackgroundJobStatus.Queued or BackgroundJobStatus.Running &&
             string.Equals(job.ReferenceId, package.Id, StringComparison.OrdinalIgnoreCase));
 
@@ -62,7 +62,7 @@ public sealed class QueueOfflineModelDownloadUseCase
             ? $"Update {package.DisplayName}"
             : $"Download {package.DisplayName}";
         var jobId = _backgroundJobs.Enqueue(
-            BackgroundJobKind.DownloadModels,
+            BackgroundJobKind.ModelDownload,
             new ModelDownloadJobPayload(package),
             label,
             package.Id);

@@ -4,7 +4,7 @@ namespace Cylania.Translator.Domain.Enums;
 public enum BackgroundJobStatus
 {
     /// <summary>Queued or awaiting work before execution starts.</summary>
-    Pending = 0,
+    Queued = 0,
 
     /// <summary>Work is actively executing.</summary>
     Running = 1,

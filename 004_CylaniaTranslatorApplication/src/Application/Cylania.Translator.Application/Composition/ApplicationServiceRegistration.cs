@@ -1,6 +1,7 @@
 using Cylania.Translator.Application.Capabilities;
 using Cylania.Translator.Application.Contracts.Billing;
 using Cylania.Translator.Application.Contracts.Capabilities;
+using Cylania.Translator.Application.Contracts.Configuration;
 using Cylania.Translator.Application.Contracts.Lifecycle;
 using Cylania.Translator.Application.Contracts.Delivery;
 using Cylania.Translator.Application.Contracts.Persistence;
@@ -18,6 +19,7 @@ using Cylania.Translator.Application.Orchestration.BackgroundJobs.Handlers;
 using Cylania.Translator.Application.Translation;
 using Cylania.Translator.Application.Contracts.Orchestration;
 using Microsoft.Extensions.DependencyInjection;
+using Microsoft.Extensions.DependencyInjection.Extensions;
 using Microsoft.Extensions.Logging;
 
 namespace Cylania.Translator.Application.Composition;
@@ -28,6 +30,16 @@ public static class ApplicationServiceRegistration
         this IServiceCollection services,
         IDeliveryProfile deliveryProfile)
     {
+        services.AddSingleton(deliveryProfile);
+        services.TryAddSingleton(new RemoteConfigOptions());
+        services.TryAddSingleton(new SessionRefreshOptions());
+        services.AddSingleton<CloudEntitlementProvider>();
+        services.AddSingleton<IEntitlementProvider>(sp => deliveryProfile switch
+        {
+            { EntitlementSource: EntitlementSource.LocalLicense } => ActivatorUtilities.CreateInstance<LicenseEntitlementProvider>(sp),
+            { BillingMode: BillingMode.StoreInApp } => ActivatorUtilities.CreateInstance<StoreEntitlementProvider>(sp),
+            _ => sp.GetRequiredService<CloudEntitlementProvider>()
+        });
         services.AddSingleton<ICapabilityService, CapabilityService>();
         services.AddSingleton<IStartupOrchestrator, StartupOrchestrator>();
         services.AddSingleton(TimeProvider.System);

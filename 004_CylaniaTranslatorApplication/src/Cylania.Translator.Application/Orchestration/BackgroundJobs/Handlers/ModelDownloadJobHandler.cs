@@ -11,7 +11,7 @@ namespace Cylania.Translator.Application.Orchestration.BackgroundJobs.Handlers;
 
 /// <summary>
 /// Production implementation of <see cref="IBackgroundJobHandler"/> for
-/// <see cref="BackgroundJobKind.OfflineModelDownload"/>. Delegates the actual
+/// <see cref="BackgroundJobKind.ModelDownload"/>. Delegates the actual
 /// HTTP transfer + ZIP extraction to <see cref="IOfflineModelPackageInstaller"/>
 /// and forwards the (weighted) progress percent through to the coordinator
 /// — which in turn fires a <see cref="BackgroundJobSnapshot"/> change that
@@ -34,7 +34,7 @@ internal sealed class ModelDownloadJobHandler : IBackgroundJobHandler
     private readonly ILocalizationService _localization;
     private readonly ILogger<ModelDownloadJobHandler> _logger;
 
-    public BackgroundJobKind Kind => BackgroundJobKind.OfflineModelDownload;
+    public BackgroundJobKind Kind => BackgroundJobKind.ModelDownload;
 
     /// <inheritdoc />
     /// <remarks>Caps simultaneous model downloads at <see cref="MaxConcurrentDownloads"/>; the rest queue.</remarks>

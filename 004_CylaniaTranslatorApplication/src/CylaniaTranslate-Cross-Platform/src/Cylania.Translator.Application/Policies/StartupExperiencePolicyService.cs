@@ -22,7 +22,7 @@ public sealed class StartupExperiencePolicyService
             return FirstRunExperience.None;
         }
 
-        return _delivery.Class == DeliveryClass.ClosedEnterprise
+        return _delivery.Class == DeliveryClass.Enterprise
             ? FirstRunExperience.EnterpriseActivation
             : FirstRunExperience.Onboarding;
     }

@@ -3,4 +3,4 @@ using Cylania.Translator.Domain.Capabilities;
 
 namespace Cylania.Translator.Application.State;
 
-public sealed record SessionSnapshot(UserProfile Profile, EntitlementSnapshot Entitlement);
+public sealed record SessionSnapshot(UserProfile? Profile, EntitlementSnapshot Entitlement);

@@ -27,7 +27,7 @@ public sealed class DeleteTranslationHistoryEntryUseCase
 		catch (Exception ex)
 		{
 			_logger.LogError(ex, "Failed to delete history entry {Id}.", id);
-			return Result.Fail(new OperationError(ErrorKind.Technical, "HISTORY_DELETE_FAILED", string.Empty, detail: ex.Message));
+			return Result.Fail(new OperationError(ErrorKind.Technical, "HISTORY_DELETE_FAILED", string.Empty, TechnicalDetail: ex.Message));
 		}
 	}
 }

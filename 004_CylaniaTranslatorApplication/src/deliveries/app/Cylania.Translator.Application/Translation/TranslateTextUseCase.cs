@@ -58,7 +58,7 @@ public sealed class TranslateTextUseCase
             limitEvaluation.Entitlement.Tier);
 
         var cacheKey = TranslationCacheService.BuildCacheKey(effectiveRequest, _provider.ProviderKind);
-        var isFromLocalModel = _provider.ProviderKind == CapabilityProviderKind.LocalModel;
+        var isFromLocalModel = _provider.ProviderKind == CapabilityProviderKind.SdkApi;
         var isFromCache = _cache.IsCached(cacheKey);
 
         TranslationResult result;

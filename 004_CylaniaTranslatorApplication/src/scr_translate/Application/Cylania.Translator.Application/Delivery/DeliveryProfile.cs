@@ -45,7 +45,7 @@ public sealed record DeliveryProfile : IDeliveryProfile
         TelemetryEnabled = true,
         RequiresLogin = false,   // guest-first
         CloudFeaturesEnabled = true,
-        DefaultProvider = CapabilityProviderKind.Cloud,
+        DefaultProvider = CapabilityProviderKind.CloudApi,
         AppDataFolderName = "Translator",
     };
 
@@ -61,7 +61,7 @@ public sealed record DeliveryProfile : IDeliveryProfile
         TelemetryEnabled = true,
         RequiresLogin = false,
         CloudFeaturesEnabled = true,
-        DefaultProvider = CapabilityProviderKind.Cloud,
+        DefaultProvider = CapabilityProviderKind.CloudApi,
         AppDataFolderName = "Translator.Store",
     };
 
@@ -77,7 +77,7 @@ public sealed record DeliveryProfile : IDeliveryProfile
         TelemetryEnabled = false,
         RequiresLogin = false,
         CloudFeaturesEnabled = true,
-        DefaultProvider = CapabilityProviderKind.Cloud,
+        DefaultProvider = CapabilityProviderKind.CloudApi,
         AppDataFolderName = "Translator.FakeStore",
     };
 
@@ -93,7 +93,7 @@ public sealed record DeliveryProfile : IDeliveryProfile
         TelemetryEnabled = false,
         RequiresLogin = false,
         CloudFeaturesEnabled = false,
-        DefaultProvider = CapabilityProviderKind.Offline,
+        DefaultProvider = CapabilityProviderKind.SdkApi,
         AppDataFolderName = "Translator.Enterprise",
     };
 

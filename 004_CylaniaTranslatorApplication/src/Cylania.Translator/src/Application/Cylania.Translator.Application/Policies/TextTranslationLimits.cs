@@ -60,13 +60,13 @@ public sealed class TextTranslationLimitsPolicyService
             PublicUserTier.Guest => new EntitlementSnapshot(
                 tier,
                 ResolveGuestCharacterLimit(),
-                NativeAdsVisible: false,
-                ProDesignVisible: false),
+                CanTranslateDocuments: false,
+                CanDownloadModels: false),
             PublicUserTier.LoggedIn => new EntitlementSnapshot(
                 tier,
                 ResolveLoggedInFreeCharacterLimit(),
-                NativeAdsVisible: false,
-                ProDesignVisible: false),
+                CanTranslateDocuments: false,
+                CanDownloadModels: false),
             PublicUserTier.Subscribed => BuildSubscribedEntitlement(),
             _ => throw new ArgumentOutOfRangeException(nameof(profile), tier, _localization.Get("Err_UnsupportedPublicTier"))
         };
@@ -77,8 +77,8 @@ public sealed class TextTranslationLimitsPolicyService
         return new EntitlementSnapshot(
             PublicUserTier.Subscribed,
             ResolveSubscribedCharacterLimit(),
-            NativeAdsVisible: true,
-            ProDesignVisible: true);
+            CanTranslateDocuments: true,
+            CanDownloadModels: true);
     }
 
     public TextTranslationLimitEvaluation Evaluate(
