@@ -235,14 +235,14 @@ internal sealed class CylaniaAccountService : IAccountService
     }
 
     private static UserProfile MapProfile(AuthUserInfo u) => new(
-        UserId: u?.Id ?? 0,
+        Id: u?.Id ?? 0,
         Email: u?.Email ?? "",
         Username: u?.Username ?? "",
         FirstName: u?.FirstName ?? "",
         LastName: u?.LastName ?? "",
         HasActiveSubscription: u?.HasActiveSubscription ?? false,
-        ActiveSubscriptionExpiresAtUtc: u?.ActiveSubscriptionExpiresAtUtc,
-        LastLoginAtUtc: DateTimeOffset.UtcNow);
+        SubscriptionExpiresAtUtc: u?.ActiveSubscriptionExpiresAtUtc,
+        SubscriptionVerifiedAtUtc: DateTimeOffset.UtcNow);
 
     private Result<T> NetworkError<T>() => Result<T>.Fail(new OperationError(
         ErrorKind.Network,

@@ -55,7 +55,7 @@ internal sealed class NativeSdkDocumentProvider : IDocumentTranslationProvider
         return new FileTranslationResult
         {
             OutputFilePath = outputPath,
-            UsedProviderKind = CapabilityProviderKind.EmbeddedSdk,
+            UsedProviderKind = CapabilityProviderKind.SdkApi,
             Duration = stopwatch.Elapsed
         };
     }
@@ -64,7 +64,7 @@ internal sealed class NativeSdkDocumentProvider : IDocumentTranslationProvider
     {
         try
         {
-            return _client.Value.TranslateDocument(request.Pair.Source.Code, request.Pair.Target.Code, request.FilePath, outputPath, alignerEnabled: true, ct);
+            return _client.Value.TranslateDocument(request.Pair.Source.Code, request.Pair.Target.Code, request.FilePath, outputPath, useAligner: true, ct);
         }
         catch (NativeSdkWorkerCrashedException crashEx)
         {
@@ -75,7 +75,7 @@ internal sealed class NativeSdkDocumentProvider : IDocumentTranslationProvider
                 request.Pair.Target.Code,
                 crashEx.Message);
             ct.ThrowIfCancellationRequested();
-            return _client.Value.TranslateDocument(request.Pair.Source.Code, request.Pair.Target.Code, request.FilePath, outputPath, alignerEnabled: false, ct);
+            return _client.Value.TranslateDocument(request.Pair.Source.Code, request.Pair.Target.Code, request.FilePath, outputPath, useAligner: false, ct);
         }
     }
 

@@ -76,6 +76,6 @@ internal sealed class NativeSdkLanguageRepository : ILanguageRepository
     internal Language BuildLanguage(string code)
     {
         var displayName = _localization.GetLanguageDisplayName(code) ?? code;
-        return new Language(code, displayName, displayName, isSupported: true, speechRecognitionSupported: true);
+        return new Language(code, displayName, displayName, true, true);
     }
 }

@@ -18,7 +18,7 @@ internal sealed class NativeSdkTranslationProvider : ITranslationProvider
     }
 
     public CapabilityProviderKind ProviderKind
-        => CapabilityProviderKind.EmbeddedSdk;
+        => CapabilityProviderKind.SdkApi;
 
     public Task<TranslationResult> TranslateAsync(TranslationRequest request, CancellationToken ct)
     {

@@ -174,8 +174,8 @@ internal sealed class SqliteHistoryRepository : IHistoryRepository
         => rawValue switch
         {
             "CloudApi" or "CustomerHostedApi" => CapabilityProviderKind.CloudApi,
-            "EmbeddedSdk" or "BundledModels" or "DownloadableModels" => CapabilityProviderKind.EmbeddedSdk,
-            "OsCapability" => CapabilityProviderKind.OsCapability,
+            "EmbeddedSdk" or "BundledModels" or "DownloadableModels" => CapabilityProviderKind.SdkApi,
+            "OsCapability" => CapabilityProviderKind.OsPlatform,
             _ when Enum.TryParse(rawValue, out CapabilityProviderKind parsed) => parsed,
             _ => CapabilityProviderKind.CloudApi
         };

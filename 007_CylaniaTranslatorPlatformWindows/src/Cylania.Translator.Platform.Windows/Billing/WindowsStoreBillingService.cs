@@ -37,8 +37,8 @@ internal sealed class WindowsStoreBillingService : IStoreBillingService
     {
         get
         {
-            BuildDeliveryProfile profile = BuildDeliveryProfile.Resolve();
-            return profile.BillingMode == BillingMode.Store;
+            IDeliveryProfile profile = BuildDeliveryProfile.Resolve();
+            return profile.BillingMode == BillingMode.StoreInApp;
         }
     }
 

@@ -52,7 +52,7 @@ internal sealed class VelopackUpdateService : IAppUpdateService
     }
 
     public string CurrentVersion => AppVersion.Semantic;
-    public string CurrentBuild => AppVersion.Build;
+    public string? CurrentBuild => AppVersion.Build;
     public bool IsUpdateSupported => _baseUrl is not null && _isVelopackInstall.Value;
 
     public async Task<UpdateCheckResult> CheckForUpdatesAsync(CancellationToken ct = default)
@@ -67,7 +67,7 @@ internal sealed class VelopackUpdateService : IAppUpdateService
 
             _cachedUpdate = update;
 
-            return update == null ? UpdateCheckResult.UpToDate : UpdateCheckResult.Available;
+            return update == null ? UpdateCheckResult.UpToDate : UpdateCheckResult.UpdateAvailable;
         }
         catch (OperationCanceledException)
         {

@@ -130,7 +130,7 @@ internal sealed class CylaniaCloudProvider : ITranslationProvider, IDocumentTran
     }
     public async Task<FileTranslationResult> TranslateAsync(
     FileTranslationRequest request,
-    IProgress<int> progress,
+    IProgress<int>? progress,
     CancellationToken ct)
     {
         var sw = System.Diagnostics.Stopwatch.StartNew();
@@ -224,7 +224,7 @@ internal sealed class CylaniaCloudProvider : ITranslationProvider, IDocumentTran
     private async Task<string> ReceiveDocumentResultAsync(
     ClientWebSocket ws,
     string reqId,
-    IProgress<int> progress,
+    IProgress<int>? progress,
     CancellationToken ct)
     {
         var buffer = new byte[64 * 1024];

@@ -51,7 +51,7 @@ internal sealed class GarredexLanguageSupportCache
 
     private async Task<(HashSet<string> Tts, HashSet<string> Stt)> FetchAsync()
     {
-        using var http = _httpClientFactory.CreateClient("garredex-voice-support");
+        using var http = _httpClientFactory.CreateClient(CylaniaCloudApiConstants.VoiceSupportClientName);
         var reqId = Guid.NewGuid().ToString("N");
         var url = $"getLanguages?platform={Uri.EscapeDataString(_opts.Platform)}&uuid={Uri.EscapeDataString(_opts.AppUuid)}&reqId={Uri.EscapeDataString(reqId)}";
         var dto = await http.GetFromJsonAsync<GetLanguagesDto>(url).ConfigureAwait(false);

@@ -1,0 +1,98 @@
+using System.Collections.Concurrent;
+using System.Net;
+using System.Net.Sockets;
+using System.Text;
+using Cylania.Translator.Infrastructure.Composition;
+using Cylania.Translator.Tests.Application;
+using Microsoft.Extensions.Configuration;
+using Microsoft.Extensions.DependencyInjection;
+
+namespace Cylania.Translator.Tests.Infrastructure;
+
+/// <summary>
+/// The Application test host with AddInfrastructureServices on top, configured as the program
+/// configures it, with every URL pointed at a loopback listener and storage in a temp folder.
+/// </summary>
+internal sealed class InfrastructureTestHost : IDisposable
+{
+    public string Folder { get; }
+    public LoopbackServer Server { get; }
+    private readonly bool _ownsServer;
+
+    public InfrastructureTestHost(string? folder = null, LoopbackServer? server = null)
+    {
+        Folder = folder ?? Directory.CreateTempSubdirectory("cylania-infra-").FullName;
+        _ownsServer = server is null;
+        Server = server ?? new LoopbackServer();
+        var configuration = new ConfigurationBuilder().AddInMemoryCollection(new Dictionary<string, string?>
+        {
+            ["Storage:DatabasePath"] = Path.Combine(Folder, "data", "cylania.db"),
+            ["OfflineModels:BasePath"] = Path.Combine(Folder, "models"),
+            ["CylaniaApi:ApiBaseUrl"] = Server.BaseUrl + "v2/api/v3",
+            ["CylaniaApi:TranslationBearerToken"] = "test-token",
+            ["AccountApi:BillingApiBaseUrl"] = Server.BaseUrl + "billing",
+            ["AccountApi:BasicAuthToken"] = "Basic dGVzdDp0ZXN0",
+        }).Build();
+        Services = new ApplicationTestHost(configure: s => s.AddInfrastructureServices(configuration)).Services;
+    }
+
+    public IServiceProvider Services { get; }
+
+    public T Get<T>() where T : notnull => Services.GetRequiredService<T>();
+
+    public void Dispose()
+    {
+        if (_ownsServer)
+            Server.Dispose();
+    }
+}
+
+/// <summary>An HttpListener on a free loopback port that records each request and answers through <see cref="Handler"/>.</summary>
+internal sealed class LoopbackServer : IDisposable
+{
+    private readonly HttpListener _listener = new();
+
+    public LoopbackServer()
+    {
+        var probe = new TcpListener(IPAddress.Loopback, 0);
+        probe.Start();
+        var port = ((IPEndPoint)probe.LocalEndpoint).Port;
+        probe.Stop();
+        BaseUrl = $"http://127.0.0.1:{port}/";
+        _listener.Prefixes.Add(BaseUrl);
+        _listener.Start();
+        _ = Task.Run(ServeAsync);
+    }
+
+    public string BaseUrl { get; }
+    public ConcurrentQueue<RecordedRequest> Requests { get; } = new();
+    public Func<RecordedRequest, (int Status, string Body)> Handler { get; set; } = _ => (404, "");
+
+    private async Task ServeAsync()
+    {
+        while (_listener.IsListening)
+        {
+            HttpListenerContext context;
+            try { context = await _listener.GetContextAsync(); }
+            catch { return; }
+            using var reader = new StreamReader(context.Request.InputStream, Encoding.UTF8);
+            var recorded = new RecordedRequest(
+                context.Request.HttpMethod,
+                context.Request.Url!.AbsolutePath,
+                context.Request.Url.Query,
+                context.Request.Headers["Authorization"],
+                await reader.ReadToEndAsync());
+            Requests.Enqueue(recorded);
+            var (status, body) = Handler(recorded);
+            context.Response.StatusCode = status;
+            context.Response.ContentType = "application/json";
+            var bytes = Encoding.UTF8.GetBytes(body);
+            await context.Response.OutputStream.WriteAsync(bytes);
+            context.Response.Close();
+        }
+    }
+
+    public void Dispose() => _listener.Close();
+}
+
+internal sealed record RecordedRequest(string Method, string Path, string Query, string? Authorization, string Body);
