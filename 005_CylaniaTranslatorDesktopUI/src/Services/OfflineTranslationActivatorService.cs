@@ -1,5 +1,4 @@
 using Cylania.Translator.Application.Contracts.Capabilities;
-using Cylania.Translator.Application.Contracts.Environment;
 using Cylania.Translator.Application.Contracts.Models;
 using Cylania.Translator.Application.Models;
 using Cylania.Translator.Desktop.UI.Localization.Resources;

@@ -1,4 +1,5 @@
 using Cylania.Translator.Application.Contracts.Platform;
+using Cylania.Translator.Desktop.UI.Localization;
 using Cylania.Translator.Desktop.UI.Services;
 using Cylania.Translator.Desktop.UI.Services.Abstractions;
 using Cylania.Translator.Desktop.UI.ViewModels;

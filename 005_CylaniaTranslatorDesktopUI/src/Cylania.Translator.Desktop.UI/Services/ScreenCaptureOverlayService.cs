@@ -72,7 +72,7 @@ internal sealed class ScreenCaptureOverlayService : IScreenCaptureOverlayService
 
     private static IReadOnlyList<Screen>? ResolveScreens()
     {
-        if (Application.Current?.ApplicationLifetime is IClassicDesktopStyleApplicationLifetime classic)
+        if (Avalonia.Application.Current?.ApplicationLifetime is IClassicDesktopStyleApplicationLifetime classic)
         {
             foreach (Window window in classic.Windows)
             {

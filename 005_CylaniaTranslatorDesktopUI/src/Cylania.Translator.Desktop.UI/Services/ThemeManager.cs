@@ -12,12 +12,12 @@ internal sealed class ThemeManager : IThemeManager
     {
         CurrentTheme = theme;
 
-        if (Application.Current is null)
+        if (Avalonia.Application.Current is null)
         {
             return;
         }
 
-        Application.Current.RequestedThemeVariant = theme switch
+        Avalonia.Application.Current.RequestedThemeVariant = theme switch
         {
             AppTheme.Light => ThemeVariant.Light,
             AppTheme.Dark => ThemeVariant.Dark,

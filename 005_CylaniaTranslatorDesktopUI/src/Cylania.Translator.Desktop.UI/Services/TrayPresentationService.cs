@@ -38,7 +38,7 @@ internal sealed class TrayPresentationService : ITrayPresentationService
 
     public void Initialize(Window mainWindow, WindowIcon icon, Action onQuitRequested)
     {
-        Application? app = Application.Current;
+        Avalonia.Application? app = Avalonia.Application.Current;
         if (app is null)
         {
             throw new InvalidOperationException("Avalonia application is not initialized.");
@@ -64,7 +64,7 @@ internal sealed class TrayPresentationService : ITrayPresentationService
     }
 
     private void SetupTrayIcon(
-        Application app,
+        Avalonia.Application app,
         Window mainWindow,
         MainWindowViewModel mainVm,
         WindowIcon icon,
