@@ -30,7 +30,7 @@ internal sealed class OfflineTranslationActivator : IOfflineTranslationActivator
         _workspaceState = workspaceState;
     }
 
-    public async Task<bool> TryActivateAsync(bool openSettingsOnMissingModels, CancellationToken ct = default)
+    public async Task<bool> TryActivateAsync(bool openSettingsOnMissingModels = false, CancellationToken ct = default)
     {
         var availability = _capabilities.GetFeatureAvailability(FeatureKind.OfflineTranslation);
         if (!availability.IsAvailable)
@@ -53,7 +53,7 @@ internal sealed class OfflineTranslationActivator : IOfflineTranslationActivator
             return false;
         }
 
-        _workspaceState.BeginProviderSwitch(CapabilityProviderKind.Offline);
+        _workspaceState.BeginProviderSwitch(CapabilityProviderKind.SdkApi);
         return true;
     }
 

@@ -6,6 +6,7 @@ using Avalonia.Data;
 using Avalonia.Input;
 using Avalonia.Interactivity;
 using Avalonia.Markup.Xaml;
+using Avalonia.Platform.Storage;
 using Avalonia.Styling;
 using Avalonia.Threading;
 using Cylania.Translator.Application.Contracts.Platform;
@@ -209,7 +210,7 @@ public partial class MainWindow : Window
             if (string.IsNullOrWhiteSpace(text))
                 return;
 
-            if (_generalSettings.SelectionTranslationTarget == SelectionTranslationOutputTarget.Agent)
+            if (_generalSettings.SelectionTranslationTarget == SelectionTranslationTarget.PopupWindow)
             {
                 var cursorPos = GetCursorPositionSafe();
                 _windowCoordinator.ShowWindow<AgentWindowViewModel>(vm => vm.Open(text, cursorPos));

@@ -141,7 +141,7 @@ public sealed partial class MainWindowViewModel : ViewModelBase, IDisposable
 
         _selectedProviderMode = AvailableProviderModes.FirstOrDefault(mode => mode.Kind == workspaceState.ActiveProviderKind)
             ?? AvailableProviderModes[0];
-        _isOfflineTranslationEnabled = workspaceState.ActiveProviderKind == CapabilityProviderKind.Offline;
+        _isOfflineTranslationEnabled = workspaceState.ActiveProviderKind == CapabilityProviderKind.SdkApi;
 
         _ = LoadLanguagesAsync();
     }
@@ -176,13 +176,13 @@ public sealed partial class MainWindowViewModel : ViewModelBase, IDisposable
 
     partial void OnCurrentUserTierChanged(PublicUserTier value)
     {
-        IsSignedIn = value != PublicUserTier.Unauthorized;
+        IsSignedIn = value != PublicUserTier.Guest;
     }
 
     public string FooterPrimaryActionText => CurrentUserTier switch
     {
-        PublicUserTier.Unauthorized => UIStrings.Get("Main_Footer_SignIn"),
-        PublicUserTier.Free => UIStrings.Get("Main_Footer_Upgrade"),
+        PublicUserTier.Guest => UIStrings.Get("Main_Footer_SignIn"),
+        PublicUserTier.LoggedIn => UIStrings.Get("Main_Footer_Upgrade"),
         _ => string.Empty
     };
 
@@ -268,8 +268,8 @@ public sealed partial class MainWindowViewModel : ViewModelBase, IDisposable
     private void PushLanguagesToText(bool scheduleTranslate)
     {
         Text.SetLanguagePair(
-            SelectedSourceLanguage ?? new Language(SourceLanguageCode, string.Empty, string.Empty, supportsOcr: true, supportsAudioTranslation: false),
-            SelectedTargetLanguage ?? new Language(TargetLanguageCode, string.Empty, string.Empty, supportsOcr: true, supportsAudioTranslation: false),
+            SelectedSourceLanguage ?? new Language(SourceLanguageCode, string.Empty, string.Empty, true, false),
+            SelectedTargetLanguage ?? new Language(TargetLanguageCode, string.Empty, string.Empty, true, false),
             SelectedSourceLanguage?.Code == "auto",
             scheduleTranslate);
     }
@@ -369,13 +369,13 @@ public sealed partial class MainWindowViewModel : ViewModelBase, IDisposable
         _capabilities.GetFeatureAvailability(FeatureKind.WebTranslation);
 
     public bool IsWebTabEnabled =>
-        WebTranslationAvailability.ReasonCode != FeatureUnavailabilityReason.RequiresOnline;
+        WebTranslationAvailability.ReasonCode != FeatureUnavailabilityReason.RequiresOnlineMode;
 
     public string? WebTabDisabledTooltip =>
         IsWebTabEnabled ? null : UIStrings.Get("VM_Main_WebOnlineOnly");
 
     public bool IsWebTabVisible =>
-        WebTranslationAvailability.ReasonCode != FeatureUnavailabilityReason.Unsupported;
+        WebTranslationAvailability.ReasonCode != FeatureUnavailabilityReason.NotOfferedInThisDelivery;
 
     public bool IsOfflineModeAllowed =>
         _capabilities.GetFeatureAvailability(FeatureKind.OfflineTranslation).IsAvailable;
@@ -505,7 +505,7 @@ public sealed partial class MainWindowViewModel : ViewModelBase, IDisposable
     private void SwitchToWebMode()
     {
         var availability = WebTranslationAvailability;
-        if (availability.ReasonCode == FeatureUnavailabilityReason.RequiresCapability)
+        if (availability.ReasonCode == FeatureUnavailabilityReason.RequiresSubscription)
         {
             _windowCoordinator.ShowWindow<UpgradeWindowViewModel>();
             return;
@@ -542,7 +542,7 @@ public sealed partial class MainWindowViewModel : ViewModelBase, IDisposable
     [RelayCommand]
     private void OpenFooterPrimaryAction()
     {
-        if (CurrentUserTier == PublicUserTier.Unauthorized)
+        if (CurrentUserTier == PublicUserTier.Guest)
         {
             _windowCoordinator.ShowWindow<SettingsWindowViewModel>(vm => vm.SelectedSection = SettingsSection.Account);
         }
@@ -593,9 +593,9 @@ public sealed partial class MainWindowViewModel : ViewModelBase, IDisposable
         if (SelectedSourceLanguage?.Code == "auto") return;
 
         var src = SelectedSourceLanguage
-            ?? new Language(SourceLanguageCode, string.Empty, string.Empty, supportsOcr: true, supportsAudioTranslation: false);
+            ?? new Language(SourceLanguageCode, string.Empty, string.Empty, true, false);
         var tgt = SelectedTargetLanguage
-            ?? new Language(TargetLanguageCode, string.Empty, string.Empty, supportsOcr: true, supportsAudioTranslation: false);
+            ?? new Language(TargetLanguageCode, string.Empty, string.Empty, true, false);
 
         _workspaceState.CurrentPair = new LanguagePair(src, tgt);
     }
@@ -645,21 +645,21 @@ public sealed partial class MainWindowViewModel : ViewModelBase, IDisposable
         if (value)
         {
             // Skip if the provider is already set to Offline.
-            if (SelectedProviderMode.Kind == CapabilityProviderKind.Offline) return;
+            if (SelectedProviderMode.Kind == CapabilityProviderKind.SdkApi) return;
 
             _ = TryEnableOfflineTranslationAsync();
         }
         else
         {
-            if (SelectedProviderMode.Kind == CapabilityProviderKind.Online) return;
+            if (SelectedProviderMode.Kind == CapabilityProviderKind.CloudApi) return;
             SelectedProviderMode = AvailableProviderModes.First(candidate =>
-                candidate.Kind == CapabilityProviderKind.Online);
+                candidate.Kind == CapabilityProviderKind.CloudApi);
         }
     }
 
     partial void OnSelectedProviderModeChanged(ProviderModeOption value)
     {
-        SetOfflineToggleWithoutSync(value.Kind == CapabilityProviderKind.Offline);
+        SetOfflineToggleWithoutSync(value.Kind == CapabilityProviderKind.SdkApi);
         Text.ErrorMessage = null;
         _workspaceState.BeginProviderSwitch(value.Kind);
         _ = LoadLanguagesAsync(forceRefresh: true);
@@ -679,8 +679,8 @@ public sealed partial class MainWindowViewModel : ViewModelBase, IDisposable
     // Option items for the unified provider dropdown.
     public static IReadOnlyList<ProviderModeOption> AvailableProviderModes { get; } =
     [
-        new("🌐 Online (Cloud API)", CapabilityProviderKind.Online),
-        new("⚡ Offline (Native SDK)", CapabilityProviderKind.Offline),
+        new("🌐 Online (Cloud API)", CapabilityProviderKind.CloudApi),
+        new("⚡ Offline (Native SDK)", CapabilityProviderKind.SdkApi),
     ];
 
     private EntitlementSnapshot _lastAppliedEntitlement;
@@ -695,7 +695,7 @@ public sealed partial class MainWindowViewModel : ViewModelBase, IDisposable
 
     private async Task TryEnableOfflineTranslationAsync()
     {
-        var activated = await _offlineActivator.TryActivateAsync(allowUserPrompt: true);
+        var activated = await _offlineActivator.TryActivateAsync(openSettingsOnMissingModels: true);
         if (activated) return;
 
         // Toggle visual changes are processed *after* the notification — bounce back.

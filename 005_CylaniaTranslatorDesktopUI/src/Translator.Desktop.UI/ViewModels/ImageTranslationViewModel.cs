@@ -104,7 +104,7 @@ public sealed partial class ImageTranslationViewModel : ViewModelBase, IDisposab
     /// disables the pick / capture buttons + drop target. Re-raised from
     /// the snapshot change handler so the UI flips as soon as it changes.
     /// </summary>
-    public bool IsOcrSupported => _capabilities.GetFeatureAvailability(FeatureKind.OcrRecognition).IsAvailable;
+    public bool IsOcrSupported => _capabilities.GetFeatureAvailability(FeatureKind.ImageTranslation).IsAvailable;
 
     private void OnSnapshotChanged(object? sender, CapabilitySnapshot e)
     {

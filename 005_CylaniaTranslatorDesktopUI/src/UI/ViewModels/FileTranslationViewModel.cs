@@ -147,7 +147,7 @@ public sealed partial class FileTranslationViewModel : ViewModelBase, IDisposabl
         if (paths.Count == 0)
             return;
 
-        if (!_capabilities.GetFeatureAvailability(FeatureKind.DocumentTranslation).IsAvailable)
+        if (!_capabilities.GetFeatureAvailability(FeatureKind.FileTranslation).IsAvailable)
         {
             _windowCoordinator.ShowWindow<UpgradeWindowViewModel>();
             return;
@@ -193,7 +193,7 @@ public sealed partial class FileTranslationViewModel : ViewModelBase, IDisposabl
         }
         else if (unsupported.Count > 0)
         {
-            if (_workspaceState.ActiveProviderKind == CapabilityProviderKind.Local
+            if (_workspaceState.ActiveProviderKind == CapabilityProviderKind.SdkApi
                 && unsupported.Select(name => Path.GetExtension(name))
                               .All(ext => _lastKnownOnlineFormats.Contains(ext)))
             {
@@ -261,7 +261,7 @@ public sealed partial class FileTranslationViewModel : ViewModelBase, IDisposabl
                 batchPair.Target.Code);
 
             var coordId = _coordinator.Enqueue(
-                BackgroundJobKind.Document,
+                BackgroundJobKind.DocumentTranslation,
                 payload,
                 Path.GetFileName(sourcePath));
 
@@ -276,7 +276,7 @@ public sealed partial class FileTranslationViewModel : ViewModelBase, IDisposabl
     {
         var snapshot = _coordinator.Get(jobId);
         if (snapshot is not null
-            && snapshot.Status is BackgroundJobStatus.Succeeded
+            && snapshot.Status is BackgroundJobStatus.Completed
                                  or BackgroundJobStatus.Failed
                                  or BackgroundJobStatus.Cancelled)
         {
@@ -301,7 +301,7 @@ public sealed partial class FileTranslationViewModel : ViewModelBase, IDisposabl
     /// 0 means no limit. Always 0 with the local provider.
     /// </summary>
     private int CloudFileSizeLimitMb =>
-        _workspaceState.ActiveProviderKind == CapabilityProviderKind.Local
+        _workspaceState.ActiveProviderKind == CapabilityProviderKind.SdkApi
             ? 0
             : _remoteConfig.GetInt("TranslationFileSizeLimit", DefaultCloudFileSizeLimitMb);
 
@@ -315,7 +315,7 @@ public sealed partial class FileTranslationViewModel : ViewModelBase, IDisposabl
             .ToArray();
 
         _supportedDocumentFormatSet = new HashSet<string>(formats, StringComparer.OrdinalIgnoreCase);
-        if (_workspaceState.ActiveProviderKind != CapabilityProviderKind.Local)
+        if (_workspaceState.ActiveProviderKind != CapabilityProviderKind.SdkApi)
             _lastKnownOnlineFormats = new HashSet<string>(formats, StringComparer.OrdinalIgnoreCase);
 
         var limitMb = CloudFileSizeLimitMb;
@@ -330,12 +330,12 @@ public sealed partial class FileTranslationViewModel : ViewModelBase, IDisposabl
 
     private void OnCoordinatorJobUpdated(object? sender, BackgroundJobSnapshot snapshot)
     {
-        if (snapshot.Kind != BackgroundJobKind.Document)
+        if (snapshot.Kind != BackgroundJobKind.DocumentTranslation)
             return;
 
         // Release the output path reservation as soon as a job reaches a terminal state, regardless of
         // whether the corresponding UI row still exists.
-        if (snapshot.Status is BackgroundJobStatus.Succeeded or BackgroundJobStatus.Failed or BackgroundJobStatus.Cancelled)
+        if (snapshot.Status is BackgroundJobStatus.Completed or BackgroundJobStatus.Failed or BackgroundJobStatus.Cancelled)
             ReleaseOutputReservation(snapshot.Id);
 
         if (!_coordinatorJobMap.TryGetValue(snapshot.Id, out var job))
@@ -359,7 +359,7 @@ public sealed partial class FileTranslationViewModel : ViewModelBase, IDisposabl
                     job.MarkSending();
                 break;
 
-            case BackgroundJobStatus.Succeeded:
+            case BackgroundJobStatus.Completed:
                 // Jobs with a suggested save name ask for the final location before completing.
                 if (job.SuggestedSaveFileName is not null)
                 {
@@ -472,9 +472,9 @@ public sealed partial class FileTranslationViewModel : ViewModelBase, IDisposabl
                 h.SourceFilePath, h.SourceLangCode, h.TargetLangCode,
                 h.OutputFilePath,
                 RemoveJob, RetranslateJob, _workflow.FileExists, OpenTranslatedFile,
-                historyId: h.Id,
-                sourceLanguageDisplayName: LanguageDisplayNames.GetDisplayNameOrCode(h.SourceLangCode),
-                targetLanguageDisplayName: LanguageDisplayNames.GetDisplayNameOrCode(h.TargetLangCode));
+                id: h.Id,
+                sourceLangName: LanguageDisplayNames.GetDisplayNameOrCode(h.SourceLangCode),
+                targetLangName: LanguageDisplayNames.GetDisplayNameOrCode(h.TargetLangCode));
             job.MarkCompleted(h.OutputFilePath ?? string.Empty);
             Jobs.Add(job);
             job.RefreshFileAvailability();
@@ -508,7 +508,7 @@ public sealed partial class FileTranslationViewModel : ViewModelBase, IDisposabl
 
         var payload = new DocumentTranslationJobPayload(
             job.SourceFilePath, outputPath, job.SourceLangCode, job.TargetLangCode);
-        var coordId = _coordinator.Enqueue(BackgroundJobKind.Document, payload, Path.GetFileName(job.SourceFilePath));
+        var coordId = _coordinator.Enqueue(BackgroundJobKind.DocumentTranslation, payload, Path.GetFileName(job.SourceFilePath));
         _coordinatorJobMap[coordId] = job;
         _reservedOutputByJobId[coordId] = outputPath;
         job.MarkSending();
@@ -524,7 +524,7 @@ public sealed partial class FileTranslationViewModel : ViewModelBase, IDisposabl
             _coordinatorJobMap.TryRemove(coordEntry.Key, out _);
         }
 
-        if (job.Status is FileJobStatus.Pending or FileJobStatus.Translating)
+        if (job.Status is FileJobStatus.Waiting or FileJobStatus.Sending or FileJobStatus.Translating)
             job.MarkCancelled();
 
         Jobs.Remove(job);

@@ -132,7 +132,7 @@ public sealed partial class VoiceAndCaptureViewModel : ViewModelBase, IDisposabl
 
     public bool IsSttSupported =>
         _capabilities.GetFeatureAvailability(FeatureKind.SpeechToText).IsAvailable ||
-        (_workspaceState.ActiveProviderKind == CapabilityProviderKind.Native && _serverStt.IsSupported);
+        (_workspaceState.ActiveProviderKind == CapabilityProviderKind.SdkApi && _serverStt.IsSupported);
 
     /// <summary>
     /// The microphone can only dictate once a concrete (non auto-detect) source language is chosen — with
@@ -147,7 +147,7 @@ public sealed partial class VoiceAndCaptureViewModel : ViewModelBase, IDisposabl
     /// </summary>
     internal void RefreshMicrophoneEnabled() => OnPropertyChanged(nameof(IsMicrophoneEnabled));
 
-    public bool IsOcrSupported => _capabilities.GetFeatureAvailability(FeatureKind.OpticalCharacterRecognition).IsAvailable;
+    public bool IsOcrSupported => _capabilities.GetFeatureAvailability(FeatureKind.ImageTranslation).IsAvailable;
 
     public bool IsSpeakingSource => IsSpeaking && _lastSpeechWasSource;
     public bool IsSpeakingTarget => IsSpeaking && !_lastSpeechWasSource;
@@ -207,7 +207,7 @@ public sealed partial class VoiceAndCaptureViewModel : ViewModelBase, IDisposabl
             _analytics.Capture("Dictation");
         }
         catch (OperationCanceledException) { /* user pressed stop or left the toolbar */ }
-        catch (LanguagePackNotFoundException lpe) when (_workspaceState.ActiveProviderKind == CapabilityProviderKind.Native)
+        catch (LanguagePackNotFoundException lpe) when (_workspaceState.ActiveProviderKind == CapabilityProviderKind.SdkApi)
         {
             // The offline pack isn't installed. Rather than asking the user to go download it, check the
             // server: if it supports this language, just speak the text via the cloud (Native-only — in
@@ -258,7 +258,7 @@ public sealed partial class VoiceAndCaptureViewModel : ViewModelBase, IDisposabl
             _analytics.Capture("Dictation");
         }
         catch (OperationCanceledException) { }
-        catch (LanguagePackNotFoundException lpe) when (_workspaceState.ActiveProviderKind == CapabilityProviderKind.Native)
+        catch (LanguagePackNotFoundException lpe) when (_workspaceState.ActiveProviderKind == CapabilityProviderKind.SdkApi)
         {
             // Same offline-pack-missing flow as speaking the source: prefer the online engine if
             // it supports this language, and only surface a (real) server failure — never a download prompt.
@@ -331,7 +331,7 @@ public sealed partial class VoiceAndCaptureViewModel : ViewModelBase, IDisposabl
             }
         }
         catch (OperationCanceledException) { /* user pressed stop */ }
-        catch (LanguagePackNotFoundException lpe) when (_workspaceState.ActiveProviderKind == CapabilityProviderKind.Native)
+        catch (LanguagePackNotFoundException lpe) when (_workspaceState.ActiveProviderKind == CapabilityProviderKind.SdkApi)
         {
             // Offline speech pack missing: instead of a download prompt, ask the server whether it
             // supports this language and transcribe via the cloud — the same outcome as switching to

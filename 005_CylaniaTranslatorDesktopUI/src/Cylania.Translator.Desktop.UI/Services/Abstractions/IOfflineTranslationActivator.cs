@@ -2,5 +2,5 @@ namespace Cylania.Translator.Desktop.UI.Services.Abstractions;
 
 public interface IOfflineTranslationActivator
 {
-    Task<bool> TryActivateAsync(bool openSettingsOnMissingModels, CancellationToken ct = default);
+    Task<bool> TryActivateAsync(bool openSettingsOnMissingModels = false, CancellationToken ct = default);
 }

@@ -198,7 +198,7 @@ public sealed partial class UpgradeWindowViewModel : ViewModelBase, IDisposable
 
     private void RefreshState()
     {
-        IsSubscribed = _sessionState.CurrentEntitlement.Tier == PublicUserTier.Pro;
+        IsSubscribed = _sessionState.CurrentEntitlement.Tier == PublicUserTier.Subscribed;
     }
 
     public void Dispose()

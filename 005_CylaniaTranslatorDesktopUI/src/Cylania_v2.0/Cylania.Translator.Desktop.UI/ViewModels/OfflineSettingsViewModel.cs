@@ -77,8 +77,8 @@ public sealed partial class OfflineSettingsViewModel : ViewModelBase, IDisposabl
         _backgroundJobs.JobUpdated += OnBackgroundJobUpdated;
         _capabilities.SnapshotChanged += OnCapabilitiesChanged;
         _workspaceState.ProviderKindChanged += OnProviderKindChanged;
-        _useOfflineTranslation = _workspaceState.ActiveProviderKind == CapabilityProviderKind.Offline;
-        _isOfflineModeAllowed = _capabilities.GetFeatureAvailability(FeatureKind.AdvancedLanguagePacks).IsAvailable;
+        _useOfflineTranslation = _workspaceState.ActiveProviderKind == CapabilityProviderKind.SdkApi;
+        _isOfflineModeAllowed = _capabilities.GetFeatureAvailability(FeatureKind.Models).IsAvailable;
         AttachActiveModelDownload(_backgroundJobs.GetAll());
         _ = RefreshCatalogAsync();
     }
@@ -113,7 +113,7 @@ public sealed partial class OfflineSettingsViewModel : ViewModelBase, IDisposabl
     {
         PostToUiThread(() =>
         {
-            IsOfflineModeAllowed = _capabilities.GetFeatureAvailability(FeatureKind.AdvancedLanguagePacks).IsAvailable;
+            IsOfflineModeAllowed = _capabilities.GetFeatureAvailability(FeatureKind.Models).IsAvailable;
         });
     }
 
@@ -139,7 +139,7 @@ public sealed partial class OfflineSettingsViewModel : ViewModelBase, IDisposabl
     {
         PostToUiThread(() =>
         {
-            SetOfflineToggleWithoutSync(kind == CapabilityProviderKind.Offline);
+            SetOfflineToggleWithoutSync(kind == CapabilityProviderKind.SdkApi);
         });
     }
 
@@ -366,7 +366,7 @@ public sealed partial class OfflineSettingsViewModel : ViewModelBase, IDisposabl
         {
             AvailableLanguagePacks
                 .FirstOrDefault(p => string.Equals(p.Id, packageId, StringComparison.OrdinalIgnoreCase))
-                ?.SetDownloadState(isDownloading: true, percent: snapshot.Progress.Percent);
+                ?.SetDownloadState(isDownloading: true, progressPercent: snapshot.Progress.Percent);
         }
         else
         {
@@ -470,7 +470,7 @@ public sealed partial class OfflineSettingsViewModel : ViewModelBase, IDisposabl
             return;
         }
 
-        _workspaceState.BeginProviderSwitch(CapabilityProviderKind.Hosted);
+        _workspaceState.BeginProviderSwitch(CapabilityProviderKind.CloudApi);
     }
 
     [ObservableProperty]

@@ -124,8 +124,8 @@ public sealed partial class AppLanguageViewModel : ViewModelBase
             return;
 
         _workspace.CurrentPair = new LanguagePair(
-            new Language(DefaultSourceCode, string.Empty, string.Empty, isVoice: true, isLective: false),
-            new Language(defaultTargetCode, string.Empty, string.Empty, isVoice: true, isLective: false));
+            new Language(DefaultSourceCode, string.Empty, string.Empty, true, false),
+            new Language(defaultTargetCode, string.Empty, string.Empty, true, false));
     }
 
     /// <summary>The seeded target is derived from the chosen UI culture. English UI defaults to

@@ -120,7 +120,7 @@ public sealed partial class GeneralSettingsViewModel : ViewModelBase
 
     private static IReadOnlyList<SavePathPolicyOption> BuildSavePathPolicyOptions() =>
     [
-        new(SavePathPolicy.Ask, UIStrings.Get("VM_SavePolicy_Ask")),
+        new(SavePathPolicy.AskEveryTime, UIStrings.Get("VM_SavePolicy_Ask")),
         new(SavePathPolicy.SourceFolder, UIStrings.Get("VM_SavePolicy_SourceFolder")),
         new(SavePathPolicy.SpecifiedFolder, UIStrings.Get("VM_SavePolicy_Specified"))
     ];
@@ -196,7 +196,7 @@ public sealed partial class GeneralSettingsViewModel : ViewModelBase
     {
         SelectedTheme = AppTheme.System;
         LaunchAtStartup = true;
-        SavePathPolicy = SavePathPolicy.Ask;
+        SavePathPolicy = SavePathPolicy.AskEveryTime;
         SaveFolder = _fileSystem.DownloadsDirectory;
         SelectionTranslationTarget = SelectionTranslationTarget.PopupWindow;
     }
