@@ -30,6 +30,14 @@ public partial class MainWindow : Window
     private readonly ILogger<MainWindow> _logger;
     private NavigationMethod _lastFocusNavMethod;
 
+    /// <summary>Designer and XAML-loader constructor.</summary>
+#pragma warning disable CS8618 // the services are only set by the DI constructor
+    public MainWindow()
+    {
+        InitializeComponent();
+    }
+#pragma warning restore CS8618
+
     public MainWindow(
         MainWindowViewModel viewModel,
         ISelectionTranslationTriggerService selectionTranslationTrigger,

@@ -220,9 +220,10 @@ internal sealed class FakeLanguages : ILanguageRepository
         Task.FromResult<IReadOnlyList<Language>>([new("en", "English", "English"), new("de", "German", "Deutsch")]);
 }
 
-internal sealed class UnsupportedPlatform : ISpeechService, ISttService, IOcrService
+internal sealed class UnsupportedPlatform : IServerSpeechService, IServerSttService, IOcrService
 {
     public bool IsSupported => false;
+    public Task<bool> IsLanguageSupportedAsync(string langCode, CancellationToken ct = default) => Task.FromResult(false);
     public Task SpeakAsync(string text, string? languageCode, double rate, CancellationToken ct = default) => throw new NotSupportedException();
     public void Stop() { }
     public Task<string> RecognizeAsync(string? languageHint = null, Action<string>? onPartialResult = null, CancellationToken ct = default) => throw new NotSupportedException();

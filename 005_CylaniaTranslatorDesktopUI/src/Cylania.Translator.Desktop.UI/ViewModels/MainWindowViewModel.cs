@@ -253,8 +253,8 @@ public sealed partial class MainWindowViewModel : ViewModelBase, IDisposable
     {
         if (value is null) return;
         SyncPairToStore();
-        VoiceCapture.RefreshMicrophoneEnabled();
         PushLanguagesToText(scheduleTranslate: true);
+        VoiceCapture.RefreshMicrophoneEnabled();
     }
 
     partial void OnSelectedTargetLanguageChanged(Language? value)

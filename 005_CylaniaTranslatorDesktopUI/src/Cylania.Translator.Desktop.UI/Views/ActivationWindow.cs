@@ -12,6 +12,12 @@ public partial class ActivationWindow : Window
 {
     public bool Launched { get; private set; }
 
+    /// <summary>Designer and XAML-loader constructor.</summary>
+    public ActivationWindow()
+    {
+        InitializeComponent();
+    }
+
     public ActivationWindow(ActivationWindowViewModel viewModel)
     {
         InitializeComponent();

@@ -15,6 +15,12 @@ public partial class OnboardingWindow : Window
     private int _pendingSelectionStart;
     private int _pendingSelectionEnd;
 
+    /// <summary>Designer and XAML-loader constructor.</summary>
+    public OnboardingWindow()
+    {
+        InitializeComponent();
+    }
+
     public OnboardingWindow(OnboardingWindowViewModel viewModel)
     {
         InitializeComponent();

@@ -14,6 +14,15 @@ public partial class ScreenCaptureOverlay : Window
     private PixelPoint? _screenOriginPx;
     private bool _completed;
 
+    public ScreenCaptureOverlay()
+    {
+        InitializeComponent();
+        SelectionCanvas.PointerPressed += OnPointerPressed;
+        SelectionCanvas.PointerMoved += OnPointerMoved;
+        SelectionCanvas.PointerReleased += OnPointerReleased;
+        KeyDown += OnKeyDown;
+    }
+
     /// <summary>
     /// Окно будет охватывать указанный экран, а координаты выделения — переведены в глобальные пиксели.
     /// </summary>

@@ -1,0 +1,67 @@
+using Cylania.Translator.Desktop.UI.ViewModels;
+using Cylania.Translator.Tests.Application;
+
+namespace Cylania.Translator.Tests.Desktop;
+
+public class TextTranslationViewModelTests
+{
+    private static async Task WaitUntil(Func<bool> condition)
+    {
+        for (var i = 0; i < 100 && !condition(); i++)
+            await Task.Delay(50);
+        Assert.True(condition());
+    }
+
+    [Fact]
+    public async Task Typing_translates_after_the_pause_and_blank_text_sends_nothing()
+    {
+        var host = new DesktopTestHost();
+        var text = host.Get<TextTranslationViewModel>();
+        var pair = ApplicationTestHost.Pair("en", "fr");
+        text.SetLanguagePair(pair.Source, pair.Target, isSourceAutoDetect: false, scheduleTranslate: false);
+
+        text.SourceText = "hello\nworld";
+        Assert.Empty(host.App.Provider.Requests);
+        await WaitUntil(() => text.TranslatedText == "HELLO\nWORLD");
+
+        text.SourceText = "   ";
+        await Task.Delay(800);
+        Assert.Single(host.App.Provider.Requests);
+        Assert.Equal("", text.TranslatedText);
+    }
+
+    [Fact]
+    public async Task Text_over_the_guest_limit_is_cut_and_the_notice_shows()
+    {
+        var host = new DesktopTestHost();
+        var text = host.Get<TextTranslationViewModel>();
+        var pair = ApplicationTestHost.Pair("en", "fr");
+        text.SetLanguagePair(pair.Source, pair.Target, false, false);
+
+        text.SourceText = new string('a', 1600);
+
+        Assert.True(text.IsOverLimit);
+        Assert.Equal($"{1600:N0} / {1500:N0}", text.CharCounterText);
+        await WaitUntil(() => text.HasTranslation);
+        Assert.Equal(1500, host.App.Provider.Requests.Single().Text.Length);
+        Assert.Equal($"VM_Limit_Guest:{1500:N0}", text.NoticeText);
+    }
+
+    [Fact]
+    public async Task Swapping_languages_swaps_the_pair_and_the_texts()
+    {
+        var host = new DesktopTestHost();
+        var main = host.Get<MainWindowViewModel>();
+        await WaitUntil(() => !main.IsLoadingLanguages);
+        main.SelectedSourceLanguage = main.AvailableLanguages.Single(l => l.Code == "en");
+        main.SelectedTargetLanguage = main.AvailableLanguages.Single(l => l.Code == "de");
+        main.Text.SourceText = "good morning";
+        await WaitUntil(() => main.Text.TranslatedText == "GOOD MORNING");
+
+        main.SwapLanguagesCommand.Execute(null);
+
+        Assert.Equal(("de", "en"), (main.SelectedSourceLanguage!.Code, main.SelectedTargetLanguage!.Code));
+        Assert.Equal(("GOOD MORNING", "good morning"), (main.Text.SourceText, main.Text.TranslatedText));
+        Assert.Equal(("de", "en"), (main.Text.SourceLanguageCode, main.Text.TargetLanguageCode));
+    }
+}
