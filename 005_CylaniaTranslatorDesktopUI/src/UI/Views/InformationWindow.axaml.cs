@@ -5,6 +5,11 @@ namespace Cylania.Translator.Desktop.UI.Views;
 
 public partial class InformationWindow : Window
 {
+    public InformationWindow()
+    {
+        InitializeComponent();
+    }
+
     public InformationWindow(InformationWindowViewModel viewModel)
     {
         InitializeComponent();

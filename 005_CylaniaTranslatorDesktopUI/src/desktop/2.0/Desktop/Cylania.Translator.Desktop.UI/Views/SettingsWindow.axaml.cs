@@ -25,6 +25,11 @@ public partial class SettingsWindow : Window
     /// </summary>
     private bool _handlingFocusChange;
 
+    public SettingsWindow()
+    {
+        InitializeComponent();
+    }
+
     public SettingsWindow(SettingsWindowViewModel viewModel)
     {
         InitializeComponent();
