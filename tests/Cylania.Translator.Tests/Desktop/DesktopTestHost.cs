@@ -2,6 +2,8 @@ using Avalonia;
 using Avalonia.Headless;
 using Avalonia.Themes.Fluent;
 using Cylania.Translator.Application.Contracts.Analytics;
+using Cylania.Translator.Application.Contracts.Diagnostics;
+using Cylania.Translator.Application.Contracts.Models;
 using Cylania.Translator.Application.Contracts.Lifecycle;
 using Cylania.Translator.Application.Contracts.Platform;
 using Cylania.Translator.Application.Lifecycle;
@@ -23,7 +25,7 @@ public sealed class TestApp : Avalonia.Application
 
     /// <summary>Runs <paramref name="action"/> on the headless UI thread.</summary>
     public static void Run(Action action) =>
-        HeadlessUnitTestSession.GetOrStartForAssembly(typeof(TestApp).Assembly).Dispatch(action, CancellationToken.None);
+        HeadlessUnitTestSession.GetOrStartForAssembly(typeof(TestApp).Assembly).Dispatch(action, CancellationToken.None).GetAwaiter().GetResult();
 }
 
 /// <summary>
@@ -50,6 +52,9 @@ internal sealed class DesktopTestHost
             services.AddSingleton<IUrlOpener>(Desktop);
             services.AddSingleton<IWebPageTranslator>(Desktop);
             services.AddSingleton<ITrayMinimizeHintService>(Desktop);
+            services.AddSingleton<IOfflineModelPackageRemover>(Desktop);
+            services.AddSingleton<IOfflineModelArchiveImporter>(Desktop);
+            services.AddSingleton<IDiagnosticsBundleWriter>(Desktop);
             services.AddSingleton<IServerSpeechService, UnsupportedPlatform>();
             services.AddSingleton<IServerSttService, UnsupportedPlatform>();
             services.AddSingleton<IAppUpdateService, NoopUpdateService>();
@@ -61,7 +66,8 @@ internal sealed class DesktopTestHost
 
 internal sealed class InertDesktop :
     IAnalyticsService, IExternalTextInsertionService, IStartupService, ISelectionTranslationTriggerService,
-    IGlobalHotkeyService, IWindowFocusService, IUrlOpener, IWebPageTranslator, ITrayMinimizeHintService
+    IGlobalHotkeyService, IWindowFocusService, IUrlOpener, IWebPageTranslator, ITrayMinimizeHintService,
+    IOfflineModelPackageRemover, IOfflineModelArchiveImporter, IDiagnosticsBundleWriter
 {
     public List<string> Events { get; } = [];
     public Task<bool> SetupAsync(CancellationToken ct = default) => Task.FromResult(false);
@@ -85,4 +91,7 @@ internal sealed class InertDesktop :
     public Task<Uri?> TranslateAsync(Uri url, string fromCode, string toCode, CancellationToken ct = default) => Task.FromResult<Uri?>(null);
     public bool ShouldShow => false;
     public void DismissPermanently() { }
+    public Task RemoveAsync(OfflineModelPackage package, CancellationToken ct = default) => throw new NotSupportedException();
+    public Task<IReadOnlyList<string>> ImportAsync(string archivePath, IProgress<int>? progress, CancellationToken ct = default) => throw new NotSupportedException();
+    public Task WriteBundleAsync(string destinationZipPath, CancellationToken ct = default) => throw new NotSupportedException();
 }
