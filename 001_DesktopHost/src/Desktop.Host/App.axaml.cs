@@ -93,7 +93,7 @@ public class App : Avalonia.Application
 
                     Dispatcher.UIThread.Post(() =>
                     {
-                        if (experience == FirstRunExperience.Activation)
+                        if (experience == FirstRunExperience.EnterpriseActivation)
                         {
                             ShowActivation(firstLaunch, mainWindow);
                         }
