@@ -2,13 +2,24 @@ using System.Net.Http.Headers;
 using Cylania.Translator.Application.Contracts.Account;
 using Cylania.Translator.Application.Contracts.Analytics;
 using Cylania.Translator.Application.Contracts.Configuration;
+using Cylania.Translator.Application.Contracts.Diagnostics;
+using Cylania.Translator.Application.Contracts.FileTranslation;
+using Cylania.Translator.Application.Contracts.Languages;
+using Cylania.Translator.Application.Contracts.Licensing;
+using Cylania.Translator.Application.Contracts.Lifecycle;
+using Cylania.Translator.Application.Contracts.Models;
 using Cylania.Translator.Application.Contracts.Persistence;
 using Cylania.Translator.Application.Contracts.Platform;
+using Cylania.Translator.Application.Contracts.Translation;
 using Cylania.Translator.Application.Storage;
 using Cylania.Translator.Infrastructure.Analytics;
 using Cylania.Translator.Infrastructure.CloudApi;
+using Cylania.Translator.Infrastructure.Desktop;
+using Cylania.Translator.Infrastructure.Diagnostics;
+using Cylania.Translator.Infrastructure.Models;
 using Cylania.Translator.Infrastructure.NativeSdk;
 using Cylania.Translator.Infrastructure.Persistence;
+using Cylania.Translator.Infrastructure.Routing;
 using Cylania.Translator.NativeSdk;
 using Microsoft.Extensions.Configuration;
 using Microsoft.Extensions.DependencyInjection;
@@ -46,6 +57,9 @@ public static class InfrastructureServiceRegistration
         services.AddSingleton<IHistoryRepository, SqliteHistoryRepository>();
         services.AddSingleton<IKeyValueStore, SqliteKeyValueStore>();
         services.AddSingleton<IAccountTokenStore, KeyValueAccountTokenStore>();
+        services.AddSingleton<IFileTranslationHistoryRepository, SqliteFileTranslationHistoryRepository>();
+        services.AddSingleton<IFirstLaunchService, KeyValueFirstLaunchService>();
+        services.AddSingleton<ITrayMinimizeHintService, KeyValueTrayMinimizeHintService>();
 
         // Cloud
         var api = configuration.GetSection("CylaniaApi").Get<CylaniaApiOptions>() ?? new();
@@ -65,15 +79,47 @@ public static class InfrastructureServiceRegistration
         services.AddHttpClient<IServerSttService, GarredexSttService>(ConfigureApiClient);
         services.AddHttpClient<IWebPageTranslator, GarredexWebPageTranslator>(ConfigureApiClient);
         services.AddSingleton<IAccountService, CylaniaAccountService>();
+        services.AddHttpClient<CylaniaCloudLanguageRepository>(ConfigureApiClient);
 
         // Native SDK: a failed construction (e.g. missing native files) is retried on the next use.
         services.AddSingleton<INativeSdkTranslator>(sp =>
-            new NativeSdkClient(sp.GetRequiredService<NativeSdkOptions>(), sp.GetRequiredService<ILogger<NativeSdkClient>>()));
+        {
+            sp.GetRequiredService<ILicenseService>(); // puts the stored licence into the options first
+            return new NativeSdkClient(sp.GetRequiredService<NativeSdkOptions>(), sp.GetRequiredService<ILogger<NativeSdkClient>>());
+        });
         services.AddTransient(sp => new Lazy<INativeSdkTranslator>(
             sp.GetRequiredService<INativeSdkTranslator>, LazyThreadSafetyMode.PublicationOnly));
         services.AddSingleton<NativeSdkTranslationProvider>();
         services.AddSingleton<NativeSdkDocumentProvider>();
         services.AddSingleton<NativeSdkLanguageRepository>();
+        services.AddSingleton<ILicenseService, NativeSdkLicenseService>();
+
+        // Cloud or native, per call, by WorkspaceStateStore.ActiveProviderKind (transient: they hold typed HttpClients)
+        services.AddTransient<ITranslationProvider, TranslationProviderRouter>();
+        services.AddTransient<IDocumentTranslationProvider, DocumentTranslationProviderRouter>();
+        services.AddTransient<ILanguageRepository, LanguageRepositoryRouter>();
+
+        // Offline models
+        void ConfigureModelClient(HttpClient http) => http.BaseAddress =
+            new Uri(api.ModelDownloadBaseUrl.EndsWith('/') ? api.ModelDownloadBaseUrl : api.ModelDownloadBaseUrl + "/");
+        services.AddHttpClient<IOfflineModelCatalogService, OfflineModelCatalogService>(ConfigureModelClient);
+        services.AddHttpClient<IOfflineModelPackageInstaller, OfflineModelPackageInstaller>(ConfigureModelClient);
+        services.AddSingleton<IOfflineModelPackageRemover, OfflineModelPackageRemover>();
+        services.AddSingleton<IOfflineModelArchiveImporter, OfflineModelArchiveImporter>();
+        services.AddSingleton<IBundledModelSeeder, BundledModelSeeder>();
+
+        // Remote config
+        services.AddSingleton(configuration.GetSection("RemoteConfig").Get<RemoteConfigOptions>() ?? new());
+        services.AddHttpClient<IRemoteConfigProvider, CylaniaRemoteConfigProvider>((sp, http) =>
+            http.Timeout = TimeSpan.FromSeconds(sp.GetRequiredService<RemoteConfigOptions>().TimeoutSeconds));
+
+        // Diagnostics
+        services.AddSingleton<ICrashReporter, SentryCrashReporter>();
+        services.AddSingleton<IDiagnosticsBundleWriter, ZipDiagnosticsBundleWriter>();
+
+        // Desktop
+        services.AddSingleton<IFileSystemService, LocalFileSystemService>();
+        services.AddSingleton<IUrlOpener, ShellUrlOpener>();
 
         // Analytics
         if (AnalyticsConstants.Enabled)
