@@ -42,7 +42,6 @@ public static class ServiceRegistration
 
         var services = builder.Services;
         services.AddSerilog();
-        services.AddSingleton(configuration.GetSection("RemoteConfig").Get<RemoteConfigOptions>() ?? new RemoteConfigOptions());
         services.AddSingleton(configuration.GetSection("SessionRefresh").Get<SessionRefreshOptions>() ?? new SessionRefreshOptions());
         services.AddApplicationServices(BuildDeliveryProfile.Resolve());
         services.AddInfrastructureServices(configuration);

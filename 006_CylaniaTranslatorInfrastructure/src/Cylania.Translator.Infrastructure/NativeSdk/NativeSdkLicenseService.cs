@@ -8,7 +8,6 @@ namespace Cylania.Translator.Infrastructure.NativeSdk;
 /// <summary>
 /// Keeps the native SDK licence in the key/value store and hands it to <see cref="NativeSdkOptions"/>, which the
 /// SDK reads whenever it loads a model; cached models are dropped on each change so the next one uses it.
-/// Without a stored licence the configured one (NativeSdk section) stays in force.
 /// </summary>
 internal sealed class NativeSdkLicenseService : ILicenseService
 {
@@ -35,7 +34,7 @@ internal sealed class NativeSdkLicenseService : ILicenseService
         // Read synchronously once: the local SQLite store answers at once, and Current is a plain property.
         var key = store.GetAsync(KeyKey).GetAwaiter().GetResult();
         Current = string.IsNullOrEmpty(key)
-            ? new NativeLicense(options.LicenseKey, options.LicensePassword, options.UseHardwareId)
+            ? NativeLicense.Empty
             : new NativeLicense(
                 key,
                 store.GetAsync(PasswordKey).GetAwaiter().GetResult() ?? string.Empty,
