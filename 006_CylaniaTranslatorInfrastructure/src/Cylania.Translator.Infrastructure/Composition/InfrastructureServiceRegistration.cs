@@ -20,6 +20,7 @@ using Cylania.Translator.Infrastructure.Models;
 using Cylania.Translator.Infrastructure.NativeSdk;
 using Cylania.Translator.Infrastructure.Persistence;
 using Cylania.Translator.Infrastructure.Routing;
+using Cylania.Translator.Infrastructure.Platform;
 using Cylania.Translator.NativeSdk;
 using Microsoft.Extensions.Configuration;
 using Microsoft.Extensions.DependencyInjection;
@@ -126,6 +127,19 @@ public static class InfrastructureServiceRegistration
             services.AddSingleton<IAnalyticsService, PostHogAnalyticsService>();
         else
             services.AddSingleton<IAnalyticsService, AnalyticsServiceStub>();
+
+        // Linux desktop
+        if (!OperatingSystem.IsWindows())
+        {
+            services.AddSingleton<IOcrService, TesseractOcrService>();
+            services.AddSingleton<ISpeechService, EspeakSpeechService>();
+            services.AddSingleton<ISttService, PocketsphinxSttService>();
+            services.AddSingleton<IGlobalHotkeyService, X11GlobalHotkeyService>();
+            services.AddSingleton<ISelectionTranslationTriggerService, X11SelectionTranslationTriggerService>();
+            services.AddSingleton<IWindowFocusService, X11WindowFocusService>();
+            services.AddSingleton<IExternalTextInsertionService, X11TextInsertionService>();
+            services.AddSingleton<IStartupService, XdgStartupService>();
+        }
 
         return services;
     }
