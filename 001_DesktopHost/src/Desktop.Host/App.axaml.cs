@@ -17,6 +17,7 @@ using Cylania.Translator.Desktop.UI.ViewModels;
 using Cylania.Translator.Desktop.UI.Views;
 using Serilog;
 using Microsoft.Extensions.DependencyInjection;
+using Microsoft.Extensions.Hosting;
 
 namespace Cylania.Translator.Desktop.Host;
 

@@ -29,7 +29,7 @@ public static class ServiceRegistration
     public static IHost BuildHost(string[]? args = null)
     {
         args ??= Environment.GetCommandLineArgs()[1..];
-        var builder = Host.CreateApplicationBuilder(new HostApplicationBuilderSettings
+        var builder = Microsoft.Extensions.Hosting.Host.CreateApplicationBuilder(new HostApplicationBuilderSettings
         {
             Args = args,
             ContentRootPath = AppContext.BaseDirectory,

@@ -19,5 +19,9 @@ internal sealed class XdgStartupService : IStartupService
             $"[Desktop Entry]\nType=Application\nName=Cylania Translator\nExec=\"{Environment.ProcessPath}\"\nX-GNOME-Autostart-enabled=true\n");
     }
 
-    public void Disable() => File.Delete(EntryPath);
+    public void Disable()
+    {
+        if (File.Exists(EntryPath))
+            File.Delete(EntryPath);
+    }
 }
