@@ -113,7 +113,7 @@ internal sealed class MemoryHistory : IHistoryRepository
 {
     public List<TranslationHistoryEntry> Entries { get; } = [];
     public Task SaveAsync(TranslationHistoryEntry entry, CancellationToken ct = default) { Entries.Add(entry); return Task.CompletedTask; }
-    public Task<IReadOnlyList<TranslationHistoryEntry>> GetRecentAsync(int count, CancellationToken ct = default) => Task.FromResult<IReadOnlyList<TranslationHistoryEntry>>(Entries.Take(count).ToList());
+    public Task<IReadOnlyList<TranslationHistoryEntry>> GetRecentAsync(int count, CancellationToken ct = default) => Task.FromResult<IReadOnlyList<TranslationHistoryEntry>>(Enumerable.Reverse(Entries).Take(count).ToList());
     public Task DeleteAsync(Guid id, CancellationToken ct = default) { Entries.RemoveAll(e => e.Id == id); return Task.CompletedTask; }
 }
 

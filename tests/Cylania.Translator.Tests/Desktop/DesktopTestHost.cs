@@ -4,10 +4,12 @@ using Avalonia.Themes.Fluent;
 using Cylania.Translator.Application.Contracts.Analytics;
 using Cylania.Translator.Application.Contracts.Diagnostics;
 using Cylania.Translator.Application.Contracts.Models;
+using Cylania.Translator.Application.Contracts.Persistence;
 using Cylania.Translator.Application.Contracts.Lifecycle;
 using Cylania.Translator.Application.Contracts.Platform;
 using Cylania.Translator.Application.Lifecycle;
 using Cylania.Translator.Desktop.UI.Composition;
+using Cylania.Translator.Desktop.UI.Services.Abstractions;
 using Cylania.Translator.Tests.Application;
 using Microsoft.Extensions.DependencyInjection;
 
@@ -37,13 +39,16 @@ internal sealed class DesktopTestHost
     public ApplicationTestHost App { get; }
     public InertDesktop Desktop { get; } = new();
 
-    public DesktopTestHost()
+    public DesktopTestHost(IKeyValueStore? store = null)
     {
         App = new ApplicationTestHost(configure: services =>
         {
+            if (store is not null)
+                services.AddSingleton(store);
             services.AddDesktopUiServices();
             services.AddSingleton<ILocalizationService, KeyLocalization>();
             services.AddSingleton<IAnalyticsService>(Desktop);
+            services.AddSingleton<IClipboardService>(Desktop);
             services.AddSingleton<IExternalTextInsertionService>(Desktop);
             services.AddSingleton<IStartupService>(Desktop);
             services.AddSingleton<ISelectionTranslationTriggerService>(Desktop);
@@ -67,9 +72,12 @@ internal sealed class DesktopTestHost
 internal sealed class InertDesktop :
     IAnalyticsService, IExternalTextInsertionService, IStartupService, ISelectionTranslationTriggerService,
     IGlobalHotkeyService, IWindowFocusService, IUrlOpener, IWebPageTranslator, ITrayMinimizeHintService,
-    IOfflineModelPackageRemover, IOfflineModelArchiveImporter, IDiagnosticsBundleWriter
+    IOfflineModelPackageRemover, IOfflineModelArchiveImporter, IDiagnosticsBundleWriter, IClipboardService
 {
     public List<string> Events { get; } = [];
+    public string? Clipboard { get; set; }
+    public Task<string?> GetTextAsync(CancellationToken ct = default) => Task.FromResult(Clipboard);
+    public Task SetTextAsync(string text, CancellationToken ct = default) { Clipboard = text; return Task.CompletedTask; }
     public Task<bool> SetupAsync(CancellationToken ct = default) => Task.FromResult(false);
     public Task IdentifyAsync(string email, long userId, CancellationToken ct = default) => Task.CompletedTask;
     public void Reset() { }

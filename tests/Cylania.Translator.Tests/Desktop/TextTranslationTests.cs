@@ -13,7 +13,7 @@ public class TextTranslationViewModelTests
     }
 
     [Fact]
-    public async Task Typing_translates_after_the_pause_and_blank_text_sends_nothing()
+    public async Task Typing_translates_after_the_pause_blank_text_sends_nothing_and_errors_show()
     {
         var host = new DesktopTestHost();
         var text = host.Get<TextTranslationViewModel>();
@@ -28,6 +28,10 @@ public class TextTranslationViewModelTests
         await Task.Delay(800);
         Assert.Single(host.App.Provider.Requests);
         Assert.Equal("", text.TranslatedText);
+
+        host.App.Provider.Failure = new HttpRequestException("offline");
+        text.SourceText = "again";
+        await WaitUntil(() => text.ErrorMessage is not null);
     }
 
     [Fact]

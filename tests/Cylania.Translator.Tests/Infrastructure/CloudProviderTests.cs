@@ -1,4 +1,6 @@
 using System.Text.Json;
+using Cylania.Translator.Application.Languages;
+using Cylania.Translator.Application.State;
 using Cylania.Translator.Domain.Translation;
 using Cylania.Translator.Infrastructure.CloudApi;
 using Cylania.Translator.Tests.Application;
@@ -43,5 +45,19 @@ public class CloudProviderTests
 
         host.Server.Handler = _ => (503, "");
         await Assert.ThrowsAsync<HttpRequestException>(() => provider.TranslateAsync(request, default));
+    }
+
+    [Fact]
+    public async Task The_language_list_loads_from_getLanguages_into_the_catalog()
+    {
+        using var host = new InfrastructureTestHost();
+        host.Server.Handler = r => r.Path == "/v2/api/v3/getLanguages"
+            ? (200, """{"result":[{"full_code":"en_GB"},{"full_code":"ar_SA"}]}""")
+            : (404, "");
+
+        var result = await host.Get<FetchLanguagesUseCase>().ExecuteAsync();
+
+        Assert.True(result.IsSuccess);
+        Assert.Equal(["ar_SA", "en_GB"], host.Get<LanguageCatalogStore>().Languages.Select(l => l.Code).Order());
     }
 }

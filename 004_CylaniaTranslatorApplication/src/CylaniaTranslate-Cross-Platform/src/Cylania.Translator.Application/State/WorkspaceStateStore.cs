@@ -15,6 +15,7 @@ public sealed class WorkspaceStateStore
         new Language("ru_RU", string.Empty, string.Empty, true, false));
     private CapabilityProviderKind _activeProviderKind;
     private LanguagePair? _pendingProviderSwitchPair;
+    private bool _savedPairRestored;
     // Serializes the persist tasks so they run in issue order. Without this, a fast
     // consecutive swap could let the earlier save's SetAsync complete after the later
     // one, leaving the store holding the older pair.
@@ -89,6 +90,17 @@ public sealed class WorkspaceStateStore
         ct.ThrowIfCancellationRequested();
 
         var referencePair = _pendingProviderSwitchPair ?? _currentPair;
+
+        // The first resolve after start begins from the pair saved by the last session.
+        if (!_savedPairRestored)
+        {
+            _savedPairRestored = true;
+            var saved = await RestoreProviderPairAsync(languages, ct);
+            if (saved.Source is not null && saved.Target is not null)
+            {
+                referencePair = new LanguagePair(saved.Source, saved.Target);
+            }
+        }
         var resolvedSource = FindEquivalentLanguage(languages, referencePair.Source);
         var resolvedTarget = FindEquivalentLanguage(languages, referencePair.Target, resolvedSource?.Code);
 
