@@ -4,6 +4,7 @@
 set -euo pipefail
 cd "$(dirname "$0")/.."
 dotnet build CylaniaTranslator.slnx
+stubs/NativeSdk/build.sh
 mkdir -p stubs/run/speaker
 [ -f stubs/run/microphone.wav ] || espeak-ng -w stubs/run/microphone.wav "hello world"
 dotnet stubs/CloudServer/bin/Debug/net10.0/CloudServer.dll --urls http://127.0.0.1:5080 &

@@ -4,6 +4,7 @@ using Avalonia;
 using Cylania.Translator.Application.Storage;
 using Cylania.Translator.Desktop.Host.Composition;
 using Cylania.Translator.Desktop.Host.SingleInstance;
+using Cylania.Translator.NativeSdk.OutOfProcess;
 using Serilog;
 
 namespace Cylania.Translator.Desktop.Host;
@@ -16,6 +17,9 @@ internal static class Program
     [STAThread]
     public static int Main(string[] args)
     {
+        // The out-of-process native SDK worker is this program started with the worker argument.
+        if (args is [NativeSdkWorker.Argument, var pipeName])
+            return NativeSdkWorker.Run(pipeName);
 #if WINDOWS
         Velopack.VelopackApp.Build().Run();
 #endif

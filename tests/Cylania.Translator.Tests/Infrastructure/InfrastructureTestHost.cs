@@ -32,11 +32,24 @@ internal sealed class InfrastructureTestHost : IDisposable
             ["CylaniaApi:TranslationBearerToken"] = "test-token",
             ["AccountApi:BillingApiBaseUrl"] = Server.BaseUrl + "billing",
             ["AccountApi:BasicAuthToken"] = "Basic dGVzdDp0ZXN0",
+            // The native SDK stand-in (stubs/NativeSdk/build.sh) and the program itself as its worker.
+            ["NativeSdk:ReleaseFolderPath"] = Path.Combine(RepositoryRoot, "stubs", "run", "native"),
+            ["NativeSdk:WorkerExecutablePath"] = Path.Combine(AppContext.BaseDirectory, "Cylania.Translator.Desktop.Host.dll"),
         }).Build();
         Services = new ApplicationTestHost(configure: s => s.AddInfrastructureServices(configuration)).Services;
     }
 
     public IServiceProvider Services { get; }
+
+    public static string RepositoryRoot { get; } = FindRepositoryRoot();
+
+    private static string FindRepositoryRoot()
+    {
+        var root = AppContext.BaseDirectory;
+        while (!File.Exists(Path.Combine(root, "CylaniaTranslator.slnx")))
+            root = Path.GetDirectoryName(root)!;
+        return root;
+    }
 
     public T Get<T>() where T : notnull => Services.GetRequiredService<T>();
 

@@ -22,6 +22,7 @@ using Cylania.Translator.Infrastructure.Persistence;
 using Cylania.Translator.Infrastructure.Routing;
 using Cylania.Translator.Infrastructure.Platform;
 using Cylania.Translator.NativeSdk;
+using Cylania.Translator.NativeSdk.OutOfProcess;
 using Microsoft.Extensions.Configuration;
 using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.Logging;
@@ -82,11 +83,14 @@ public static class InfrastructureServiceRegistration
         services.AddSingleton<IAccountService, CylaniaAccountService>();
         services.AddHttpClient<CylaniaCloudLanguageRepository>(ConfigureApiClient);
 
-        // Native SDK: a failed construction (e.g. missing native files) is retried on the next use.
+        // Native SDK, in a worker process unless RunInProcess: a failed construction (e.g. missing native files) is retried on the next use.
         services.AddSingleton<INativeSdkTranslator>(sp =>
         {
             sp.GetRequiredService<ILicenseService>(); // puts the stored licence into the options first
-            return new NativeSdkClient(sp.GetRequiredService<NativeSdkOptions>(), sp.GetRequiredService<ILogger<NativeSdkClient>>());
+            var options = sp.GetRequiredService<NativeSdkOptions>();
+            return options.RunInProcess
+                ? new NativeSdkClient(options, sp.GetRequiredService<ILogger<NativeSdkClient>>())
+                : new NativeSdkWorkerClient(options, sp.GetRequiredService<ILogger<NativeSdkWorkerClient>>());
         });
         services.AddTransient(sp => new Lazy<INativeSdkTranslator>(
             sp.GetRequiredService<INativeSdkTranslator>, LazyThreadSafetyMode.PublicationOnly));
