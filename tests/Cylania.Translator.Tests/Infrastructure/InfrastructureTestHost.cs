@@ -34,7 +34,7 @@ internal sealed class InfrastructureTestHost : IDisposable
             ["AccountApi:BasicAuthToken"] = "Basic dGVzdDp0ZXN0",
             // The native SDK stand-in (stubs/NativeSdk/build.sh) and the program itself as its worker.
             ["NativeSdk:ReleaseFolderPath"] = Path.Combine(RepositoryRoot, "stubs", "run", "native"),
-            ["NativeSdk:WorkerExecutablePath"] = Path.Combine(AppContext.BaseDirectory, "Cylania.Translator.Desktop.Host.dll"),
+            ["NativeSdk:WorkerExecutablePath"] = WorkerPath,
         }).Build();
         Services = new ApplicationTestHost(configure: s => s.AddInfrastructureServices(configuration)).Services;
     }
@@ -42,6 +42,10 @@ internal sealed class InfrastructureTestHost : IDisposable
     public IServiceProvider Services { get; }
 
     public static string RepositoryRoot { get; } = FindRepositoryRoot();
+
+    /// <summary>The program's own build (bin/&lt;configuration&gt;/net10.0, as this one), run by dotnet with its runtime config.</summary>
+    public static string WorkerPath { get; } = Path.Combine(RepositoryRoot, "001_DesktopHost",
+        Path.GetRelativePath(Path.Combine(RepositoryRoot, "tests", "Cylania.Translator.Tests"), AppContext.BaseDirectory), "Cylania.Translator.Desktop.Host.dll");
 
     private static string FindRepositoryRoot()
     {
