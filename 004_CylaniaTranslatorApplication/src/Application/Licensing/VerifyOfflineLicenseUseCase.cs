@@ -3,6 +3,7 @@ using Cylania.Translator.Application.Common;
 using Cylania.Translator.Application.Contracts.Licensing;
 using Cylania.Translator.Application.Contracts.Platform;
 using Cylania.Translator.Application.Models;
+using Cylania.Translator.Application.State;
 using Cylania.Translator.Application.Translation;
 using Cylania.Translator.Domain.Enums;
 using Cylania.Translator.Domain.Translation;
@@ -21,6 +22,7 @@ public sealed class VerifyOfflineLicenseUseCase
     private readonly ILicenseService _licenseService;
     private readonly GetOfflineModelCatalogUseCase _catalogUseCase;
     private readonly TranslateTextUseCase _translateUseCase;
+    private readonly TranslationCacheService _cache;
     private readonly ILocalizationService _localization;
     private readonly ILogger<VerifyOfflineLicenseUseCase> _logger;
 
@@ -28,12 +30,14 @@ public sealed class VerifyOfflineLicenseUseCase
         ILicenseService licenseService,
         GetOfflineModelCatalogUseCase catalogUseCase,
         TranslateTextUseCase translateUseCase,
+        TranslationCacheService cache,
         ILocalizationService localization,
         ILogger<VerifyOfflineLicenseUseCase> logger)
     {
         _licenseService = licenseService;
         _catalogUseCase = catalogUseCase;
         _translateUseCase = translateUseCase;
+        _cache = cache;
         _localization = localization;
         _logger = logger;
     }
@@ -55,6 +59,8 @@ public sealed class VerifyOfflineLicenseUseCase
         }
 
         await _licenseService.SetLicenseAsync(key, password, ct).ConfigureAwait(false);
+        // The probe must reach the engine under the new licence, not a result cached before it.
+        _cache.Clear();
 
         var pair = BuildTestPair(catalogResult.Value.InstalledModelPairs);
         var probe = new TranslationRequest(SampleText, pair);

@@ -18,6 +18,8 @@ public sealed class TranslationCacheService
 
     public bool IsCached(string cacheKey) => _cache.ContainsKey(cacheKey);
 
+    public void Clear() => _cache.Clear();
+
     public Task<TranslationResult> GetOrTranslateAsync(
         string cacheKey,
         bool isSequential,
