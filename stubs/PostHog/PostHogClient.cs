@@ -1,5 +1,5 @@
 // Stand-in for the PostHog .NET SDK (not served by any registry here): only the members that
-// PostHogAnalyticsService calls. Events are queued and posted as JSON to HostUrl + "batch/";
+// PostHogAnalyticsService calls. Events are queued and posted in the background as JSON to HostUrl + "batch/";
 // an identify is sent at once as a "$identify" event.
 using System.Net.Http.Json;
 
@@ -37,6 +37,13 @@ public sealed class PostHogClient : IAsyncDisposable
     {
         lock (_queue)
             _queue.Add(Event(distinctId, eventName, properties ?? []));
+        _ = SendQueuedAsync(); // like the SDK's background batches
+    }
+
+    private async Task SendQueuedAsync()
+    {
+        try { await FlushAsync(); }
+        catch (Exception) { } // a lost batch is not the caller's concern, as with the SDK
     }
 
     public async Task FlushAsync()

@@ -2,6 +2,7 @@ using System.Net.Http.Headers;
 using Cylania.Translator.Application.Contracts.Account;
 using Cylania.Translator.Application.Contracts.Analytics;
 using Cylania.Translator.Application.Contracts.Configuration;
+using Cylania.Translator.Application.Contracts.Delivery;
 using Cylania.Translator.Application.Contracts.Diagnostics;
 using Cylania.Translator.Application.Contracts.FileTranslation;
 using Cylania.Translator.Application.Contracts.Languages;
@@ -126,11 +127,11 @@ public static class InfrastructureServiceRegistration
         services.AddSingleton<IFileSystemService, LocalFileSystemService>();
         services.AddSingleton<IUrlOpener, ShellUrlOpener>();
 
-        // Analytics
-        if (AnalyticsConstants.Enabled)
-            services.AddSingleton<IAnalyticsService, PostHogAnalyticsService>();
-        else
-            services.AddSingleton<IAnalyticsService, AnalyticsServiceStub>();
+        // Analytics: PostHog in builds with ANALYTICS_ENABLED, where the delivery profile allows telemetry
+        services.AddSingleton<IAnalyticsService>(sp =>
+            AnalyticsConstants.Enabled && sp.GetRequiredService<IDeliveryProfile>().TelemetryEnabled
+                ? ActivatorUtilities.CreateInstance<PostHogAnalyticsService>(sp)
+                : new AnalyticsServiceStub());
 
         // Linux desktop
         if (!OperatingSystem.IsWindows())
