@@ -57,6 +57,11 @@ public sealed class ResxLocalizationService : ILocalizationService
 
     private static CultureInfo NormalizeCulture(CultureInfo culture)
     {
+        // The culture or one of its parents by name first ("zh-TW" → "zh-Hant"), so zh-Hant is not taken for zh-Hans.
+        for (var c = culture; c.Name.Length > 0; c = c.Parent)
+            if (SupportedCultureList.FirstOrDefault(s => string.Equals(s.Name, c.Name, StringComparison.OrdinalIgnoreCase)) is { } exact)
+                return exact;
+
         foreach (var supported in SupportedCultureList)
         {
             if (string.Equals(supported.Name, culture.Name, StringComparison.OrdinalIgnoreCase) ||
