@@ -109,7 +109,6 @@ public sealed partial class AppLanguageViewModel : ViewModelBase
 
     private async Task ApplyAsync(string cultureCode)
     {
-        _localization.SetCulture(cultureCode);
         await _store.SetAsync(KeyAppLanguage, cultureCode);
         SeedFirstLaunchTarget(cultureCode);
     }
@@ -185,6 +184,8 @@ public sealed partial class AppLanguageViewModel : ViewModelBase
     partial void OnSelectedLanguageChanged(AppLanguageOption value)
     {
         if (_suppressApply || value is null) return;
+        // Set outside the async method: a culture set inside one is undone for the UI thread when it returns.
+        _localization.SetCulture(value.CultureCode);
         _ = ApplyAsync(value.CultureCode);
     }
 }
