@@ -45,6 +45,7 @@ public class SettingsTests
         TestApp.Run(() =>
         {
             var language = host.Services.GetRequiredService<AppLanguageViewModel>();
+            language.Initialize(); // as App does at start
             var open = host.Services.GetRequiredService<SettingsWindow>();
             open.Show();
             Assert.Equal(11, language.AvailableLanguages.Count);
