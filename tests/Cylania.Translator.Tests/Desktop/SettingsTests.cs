@@ -19,6 +19,9 @@ using Microsoft.Extensions.Hosting;
 
 namespace Cylania.Translator.Tests.Desktop;
 
+/// <summary>The app language is process-wide, so these run apart from the other tests.</summary>
+[CollectionDefinition(nameof(SettingsTests), DisableParallelization = true)]
+[Collection(nameof(SettingsTests))]
 public class SettingsTests
 {
     private static IHost RealHost(string folder)
