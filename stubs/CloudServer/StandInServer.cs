@@ -1,9 +1,11 @@
 // Stand-in for the Cylania cloud backend: every HTTP/WebSocket endpoint the app calls, on one local server.
 using System.Collections.Concurrent;
+using System.Net;
 using System.Net.WebSockets;
 using System.Text;
 using System.Text.Json;
 using System.Text.Json.Nodes;
+using System.Text.RegularExpressions;
 
 namespace Cylania.Stubs.CloudServer;
 
@@ -135,7 +137,10 @@ public static class StandInServer
             try
             {
                 var id = Guid.NewGuid().ToString("N");
-                pages[id] = translator.Resolve(Translator.BaseCode(body.From), Translator.BaseCode(body.To), html)(html);
+                var copy = translator.Resolve(Translator.BaseCode(body.From), Translator.BaseCode(body.To), html)(html);
+                // Served from here, the copy's relative links and resources still resolve against the original site; a link opens as a new page to translate.
+                var head = Regex.Match(copy, "<head\\b[^>]*>", RegexOptions.IgnoreCase);
+                pages[id] = copy.Insert(head.Success ? head.Index + head.Length : 0, $"<base href=\"{WebUtility.HtmlEncode(body.Url)}\" target=\"_blank\">");
                 return Results.Json(new { result = $"{Root(request)}translatedPage/{id}" });
             }
             catch (NotSupportedException ex)

@@ -42,7 +42,8 @@ public class WebTranslationTests
         await web.NavigateCommand.ExecuteAsync(null);
         await web.OnOriginalPageNavigatedAsync(new Uri(site.BaseUrl + "two.html")); // a link followed in the original pane
         var pages = await Task.WhenAll(translated.Select(uri => program.Server.GetStringAsync(uri)));
-        Assert.Equal(["<p>Bonjour monde <a href=\"two.html\">le second page</a></p>", "<p>Bon nuit <a href=\"one.html\">back</a></p>"], pages);
+        string Copy(string page, string text) => $"<base href=\"{site.BaseUrl}{page}\" target=\"_blank\">{text}";
+        Assert.Equal([Copy("one.html", "<p>Bonjour monde <a href=\"two.html\">le second page</a></p>"), Copy("two.html", "<p>Bon nuit <a href=\"one.html\">back</a></p>")], pages);
         Assert.Equal([new Uri(site.BaseUrl + "one.html")], original);
         Assert.Equal((site.BaseUrl + "two.html", true), (web.UrlInput, main.IsWebMode));
 
