@@ -39,7 +39,7 @@ internal sealed class DesktopTestHost
     public ApplicationTestHost App { get; }
     public InertDesktop Desktop { get; } = new();
 
-    public DesktopTestHost(IKeyValueStore? store = null)
+    public DesktopTestHost(IKeyValueStore? store = null, Action<IServiceCollection>? configure = null)
     {
         App = new ApplicationTestHost(configure: services =>
         {
@@ -63,6 +63,7 @@ internal sealed class DesktopTestHost
             services.AddSingleton<IServerSpeechService, UnsupportedPlatform>();
             services.AddSingleton<IServerSttService, UnsupportedPlatform>();
             services.AddSingleton<IAppUpdateService, NoopUpdateService>();
+            configure?.Invoke(services);
         });
     }
 
