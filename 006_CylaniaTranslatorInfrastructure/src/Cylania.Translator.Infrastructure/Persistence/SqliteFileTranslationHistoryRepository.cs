@@ -49,7 +49,7 @@ internal sealed class SqliteFileTranslationHistoryRepository : IFileTranslationH
         cmd.Parameters.AddWithValue("@sourceLangCode", entry.SourceLangCode);
         cmd.Parameters.AddWithValue("@targetLangCode", entry.TargetLangCode);
         cmd.Parameters.AddWithValue("@outputFilePath", entry.OutputFilePath);
-        cmd.Parameters.AddWithValue("@providerKind", entry.ProviderKind);
+        cmd.Parameters.AddWithValue("@providerKind", entry.ProviderKind ?? string.Empty);
         cmd.Parameters.AddWithValue("@durationMs", entry.DurationMs);
         cmd.Parameters.AddWithValue("@completedAt", entry.CompletedAt.ToString("O"));
         cmd.Parameters.AddWithValue("@keep", MaxStoredEntries);
