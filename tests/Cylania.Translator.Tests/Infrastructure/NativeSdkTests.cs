@@ -1,4 +1,6 @@
 using System.IO.Compression;
+using Cylania.Translator.Domain.Translation;
+using Cylania.Translator.Infrastructure.NativeSdk;
 using Cylania.Translator.NativeSdk;
 using Cylania.Translator.NativeSdk.OutOfProcess;
 using Microsoft.Extensions.Logging.Abstractions;
@@ -35,6 +37,46 @@ public class NativeSdkTests
         Assert.Throws<NativeSdkWorkerCrashedException>(() => worker.Translate("en", "de", "hello"));
         Assert.Equal("freund", worker.Translate("en", "de", "friend"));
         Assert.Equal(2, factory.Started.Count);
+    }
+
+    [Fact]
+    public async Task Offline_documents_are_retried_without_the_aligner_when_the_worker_crashes()
+    {
+        using var host = new InfrastructureTestHost();
+        InstallPair(host, "en_de", "hello=hallo\nfriend=freund");
+        var odt = Path.Combine(host.Folder, "memo.odt");
+        using (var zip = ZipFile.Open(odt, ZipArchiveMode.Create))
+        using (var writer = new StreamWriter(zip.CreateEntry("content.xml").Open()))
+            writer.Write("<office:document-content xmlns:office=\"urn:oasis:names:tc:opendocument:xmlns:office:1.0\"><office:body><office:text>hello friend</office:text></office:body></office:document-content>");
+        var crashing = new CrashesWithAligner(host.Get<INativeSdkTranslator>());
+        var provider = new NativeSdkDocumentProvider(new Lazy<INativeSdkTranslator>(crashing), NullLogger<NativeSdkDocumentProvider>.Instance);
+
+        var result = await provider.TranslateAsync(new FileTranslationRequest
+        {
+            FilePath = odt, OutputFilePath = Path.Combine(host.Folder, "memo (de).odt"),
+            Pair = new LanguagePair(new Language("en", "English", "English"), new Language("de", "German", "Deutsch"))
+        }, null, CancellationToken.None);
+
+        Assert.Equal([true, false], crashing.Aligner);
+        using var output = ZipFile.OpenRead(result.OutputFilePath);
+        Assert.Contains("hallo freund", new StreamReader(output.GetEntry("content.xml")!.Open()).ReadToEnd());
+    }
+
+    /// <summary>A worker that dies whenever the aligner runs.</summary>
+    private sealed class CrashesWithAligner(INativeSdkTranslator inner) : INativeSdkTranslator
+    {
+        public List<bool> Aligner { get; } = [];
+        public string Translate(string fromLang, string toLang, string text, CancellationToken ct = default) => inner.Translate(fromLang, toLang, text, ct);
+        public void ClearModelCache() => inner.ClearModelCache();
+        public string GetHardwareId() => inner.GetHardwareId();
+
+        public bool TranslateDocument(string fromLang, string toLang, string fromPath, string toPath, bool useAligner = true, CancellationToken ct = default)
+        {
+            Aligner.Add(useAligner);
+            return useAligner
+                ? throw new NativeSdkWorkerCrashedException("The native SDK worker exited during a request.", 134, null)
+                : inner.TranslateDocument(fromLang, toLang, fromPath, toPath, useAligner, ct);
+        }
     }
 
     private sealed class RecordingFactory(INativeSdkWorkerProcessFactory inner) : INativeSdkWorkerProcessFactory
