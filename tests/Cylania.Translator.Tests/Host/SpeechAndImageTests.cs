@@ -8,6 +8,7 @@ using Cylania.Stubs.Devices;
 using Cylania.Translator.Application.Composition;
 using Cylania.Translator.Application.Contracts.Configuration;
 using Cylania.Translator.Application.Contracts.Lifecycle;
+using Cylania.Translator.Application.Contracts.Platform;
 using Cylania.Translator.Application.Delivery;
 using Cylania.Translator.Application.Lifecycle;
 using Cylania.Translator.Desktop.UI.Composition;
@@ -59,7 +60,7 @@ public class SpeechAndImageTests
     }
 
     /// <summary>The main window's view model with en -> es chosen, over a fresh speaker folder.</summary>
-    private static async Task<(MainWindowViewModel Main, Dialogs Dialogs, string Speaker)> StartAsync(string serverUrl)
+    private static async Task<(MainWindowViewModel Main, Dialogs Dialogs, string Speaker, IServiceProvider Services)> StartAsync(string serverUrl)
     {
         var folder = Directory.CreateTempSubdirectory("cylania-speech-").FullName;
         var configuration = new ConfigurationBuilder()
@@ -75,10 +76,11 @@ public class SpeechAndImageTests
         var services = new ServiceCollection().AddLogging().AddSingleton(new SessionRefreshOptions());
         services.AddApplicationServices(DeliveryProfile.Website).AddInfrastructureServices(configuration).AddDesktopUiServices();
         services.AddSingleton<IAppUpdateService, NoopUpdateService>().AddStandInDevices(configuration).AddSingleton<IDialogService>(dialogs);
-        var main = services.BuildServiceProvider().GetRequiredService<MainWindowViewModel>();
+        var provider = services.BuildServiceProvider();
+        var main = provider.GetRequiredService<MainWindowViewModel>();
         await WaitUntil(() => main.AvailableLanguages.Count > 0 && main.SelectedSourceLanguage is not null);
         Choose(main, "en", "es");
-        return (main, dialogs, Path.Combine(folder, "speaker"));
+        return (main, dialogs, Path.Combine(folder, "speaker"), provider);
     }
 
     private static void Choose(MainWindowViewModel main, string source, string target)
@@ -122,7 +124,7 @@ public class SpeechAndImageTests
     [Fact]
     public Task Read_aloud_speaks_the_source_and_the_translation_into_the_speaker_and_stop_ends_it() => WithStandInServer(async url =>
     {
-        var (main, _, speaker) = await StartAsync(url);
+        var (main, _, speaker, services) = await StartAsync(url);
         main.Text.SourceText = "hello world";
         await WaitUntil(() => main.Text.TranslatedText == "hola mundo");
 
@@ -136,13 +138,16 @@ public class SpeechAndImageTests
         main.VoiceCapture.StopSpeechCommand.Execute(null);
         await speaking.WaitAsync(TimeSpan.FromSeconds(3));
         Assert.False(main.VoiceCapture.IsSpeaking);
+
+        // Offline mode falls back to the cloud voice, asking with the native language code ("es", not "es_ES").
+        Assert.True(await services.GetRequiredService<IServerSpeechService>().IsLanguageSupportedAsync("es"));
     });
 
     [Fact]
     public Task Dictation_puts_the_spoken_sentence_at_the_caret_prompts_for_a_missing_pack_and_is_off_with_auto_detect() => WithStandInServer(async url =>
     {
         Run("espeak-ng", "-v", "en-us+m3", "-s", "140", "-w", Microphone, "hello world");
-        var (main, dialogs, _) = await StartAsync(url);
+        var (main, dialogs, _, _) = await StartAsync(url);
         var voice = main.VoiceCapture;
         main.Text.SourceText = "good friend";
         voice.GetSourceCaretIndex = () => 0; // as the view hands over its caret and text box
@@ -168,7 +173,7 @@ public class SpeechAndImageTests
     {
         await OnScreenWithText(async () =>
         {
-            var (main, _, _) = await StartAsync(url);
+            var (main, _, _, _) = await StartAsync(url);
             ScreenCaptureOverlay? overlay = null;
             using var opened = Window.WindowOpenedEvent.AddClassHandler<ScreenCaptureOverlay>((window, _) => overlay = window);
             var capture = main.VoiceCapture.CaptureScreenTextCommand.ExecuteAsync(null);
@@ -194,7 +199,7 @@ public class SpeechAndImageTests
     {
         await OnScreenWithText(async () =>
         {
-            var (main, _, _) = await StartAsync(url);
+            var (main, _, _, _) = await StartAsync(url);
             main.HandleDroppedFiles([Path.Combine(Folder, "two-languages.png")]);
             await WaitUntil(() => main.Text.TranslatedText.StartsWith("hola mundo bueno amigo"));
             Assert.Equal(MainWindowMode.Text, main.Mode);

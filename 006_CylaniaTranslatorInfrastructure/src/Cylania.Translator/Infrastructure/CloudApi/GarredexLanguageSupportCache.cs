@@ -66,8 +66,9 @@ internal sealed class GarredexLanguageSupportCache
             foreach (var mode in lang.Modes ?? [])
             {
                 if (!mode.Value) continue; // disabled for this uuid/platform
-                if (mode.Name == "Speech synthesis") tts.Add(lang.FullCode);
-                if (mode.Name == "Speech recognition") stt.Add(lang.FullCode);
+                // Offline (native) languages ask with the base code ("es"), cloud ones with the full code ("es_ES").
+                if (mode.Name == "Speech synthesis") tts.UnionWith([lang.FullCode, lang.FullCode.Split('_')[0]]);
+                if (mode.Name == "Speech recognition") stt.UnionWith([lang.FullCode, lang.FullCode.Split('_')[0]]);
             }
         }
 
