@@ -53,6 +53,9 @@ public class SpeechAndImageTests
         Assert.True(condition());
     }
 
+    [System.Runtime.InteropServices.DllImport("libc")]
+    private static extern int kill(int pid, int signal);
+
     private static void Run(string program, params string[] args)
     {
         using var process = Process.Start(program, args);
@@ -64,10 +67,10 @@ public class SpeechAndImageTests
     {
         var folder = Directory.CreateTempSubdirectory("cylania-speech-").FullName;
         var configuration = new ConfigurationBuilder()
-            .AddJsonFile(Path.Combine(InfrastructureTestHost.RepositoryRoot, "stubs", "appsettings.Local.json"))
+            .AddJsonStream(new MemoryStream(System.Text.Encoding.UTF8.GetBytes(File.ReadAllText(
+                Path.Combine(InfrastructureTestHost.RepositoryRoot, "stubs", "appsettings.Local.json")).Replace("http://127.0.0.1:5080/", serverUrl))))
             .AddInMemoryCollection(new Dictionary<string, string?>
             {
-                ["CylaniaApi:ApiBaseUrl"] = serverUrl + "v2/api/v3/",
                 ["Storage:DatabasePath"] = Path.Combine(folder, "cylania.db"),
                 ["Devices:MicrophoneWavPath"] = Microphone,
                 ["Devices:SpeakerOutputFolder"] = Path.Combine(folder, "speaker"),
@@ -116,7 +119,7 @@ public class SpeechAndImageTests
         finally
         {
             Environment.SetEnvironmentVariable("DISPLAY", previous);
-            Run("kill", xvfb.Id.ToString()); // TERM: Xvfb removes its socket and lock
+            kill(xvfb.Id, 15); // SIGTERM: Xvfb removes its socket and lock
             xvfb.WaitForExit();
         }
     }
