@@ -30,6 +30,8 @@ public class LanguagePickerTests
         Assert.Empty(picked);
 
         picker.SelectedLanguage = French;
+        picker.SelectedLanguage = null; // the reopened popup's list drops and restores the selection
+        picker.SelectedLanguage = French;
         Assert.Equal([French], picked);
 
         picker.PushRecent(English);

@@ -20,6 +20,7 @@ public sealed partial class LanguagePickerViewModel : ViewModelBase
     private IReadOnlyList<Language> _languages = [];
     private ObservableCollection<Language> _suggested = [];
     private bool _isPreselecting;
+    private Language? _lastLanguage;
 
     public LanguagePickerViewModel()
     {
@@ -122,7 +123,11 @@ public sealed partial class LanguagePickerViewModel : ViewModelBase
 
     partial void OnSelectedLanguageChanged(Language? value)
     {
-        if (value is not null && !_isPreselecting)
+        // A list rebuilt when the popup reopens drops its selection and sets it again: not a pick.
+        if (value is null || value.Code == _lastLanguage?.Code)
+            return;
+        _lastLanguage = value;
+        if (!_isPreselecting)
             LanguageSelected?.Invoke(this, value);
     }
 
