@@ -25,6 +25,10 @@ public sealed class TestApp : Avalonia.Application
 
     public override void Initialize() => Styles.Add(new FluentTheme());
 
+    /// <summary>Many tests block a pool thread while the program's work runs on the pool; two cores give it two threads.</summary>
+    [System.Runtime.CompilerServices.ModuleInitializer]
+    internal static void WidenThreadPool() => ThreadPool.SetMinThreads(32, 32);
+
     /// <summary>Runs <paramref name="action"/> on the headless UI thread.</summary>
     public static void Run(Action action) =>
         HeadlessUnitTestSession.GetOrStartForAssembly(typeof(TestApp).Assembly).Dispatch(action, CancellationToken.None).GetAwaiter().GetResult();
