@@ -217,7 +217,7 @@ internal sealed class CopyDocumentProvider : IDocumentTranslationProvider
 internal sealed class FakeLanguages : ILanguageRepository
 {
     public Task<IReadOnlyList<Language>> GetLanguagesAsync(CancellationToken ct = default) =>
-        Task.FromResult<IReadOnlyList<Language>>([new("en", "English", "English"), new("de", "German", "Deutsch")]);
+        Task.FromResult<IReadOnlyList<Language>>([new("en", "English", "English"), new("de", "German", "Deutsch"), new("fr", "French", "Français")]);
 }
 
 internal sealed class UnsupportedPlatform : IServerSpeechService, IServerSttService, IOcrService

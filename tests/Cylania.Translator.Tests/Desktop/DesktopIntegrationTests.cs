@@ -172,7 +172,10 @@ public class DesktopIntegrationTests
             var general = host.Get<GeneralSettingsViewModel>();
             Assert.False(general.LaunchAtStartup);
             general.LaunchAtStartup = true;
-            Assert.True(File.Exists(entry));
+            // The program as it was started (here the test runner, which dotnet runs): the host, the .dll, its arguments and folder.
+            Assert.Equal(string.Join(' ', Environment.GetCommandLineArgs().Prepend(Environment.ProcessPath).Select(a => $"\"{a}\"")),
+                File.ReadAllLines(entry).Single(l => l.StartsWith("Exec="))[5..]);
+            Assert.Contains($"Path={Environment.CurrentDirectory}", File.ReadAllLines(entry));
             Assert.True(ActivatorUtilities.CreateInstance<GeneralSettingsViewModel>(host.App.Services).LaunchAtStartup);
             general.LaunchAtStartup = false;
             Assert.False(File.Exists(entry));

@@ -52,6 +52,25 @@ public class TextTranslationViewModelTests
     }
 
     [Fact]
+    public async Task Picking_another_language_in_a_picker_translates_the_text_again()
+    {
+        var host = new DesktopTestHost();
+        var main = host.Get<MainWindowViewModel>();
+        await WaitUntil(() => !main.IsLoadingLanguages);
+        main.SelectedSourceLanguage = main.AvailableLanguages.Single(l => l.Code == "en");
+        main.SelectedTargetLanguage = main.AvailableLanguages.Single(l => l.Code == "de");
+        main.Text.SourceText = "good morning";
+        await WaitUntil(() => host.App.Provider.Requests.Count == 1);
+
+        main.TargetLanguagePicker.SelectedLanguage = main.AvailableLanguages.Single(l => l.Code == "fr");
+        await WaitUntil(() => host.App.Provider.Requests.Count == 2);
+        main.SourceLanguagePicker.SelectedLanguage = main.AvailableLanguages.Single(l => l.Code == "de");
+        await WaitUntil(() => host.App.Provider.Requests.Count == 3);
+
+        Assert.Equal([("en", "de"), ("en", "fr"), ("de", "fr")], host.App.Provider.Requests.Select(r => (r.Pair.Source.Code, r.Pair.Target.Code)));
+    }
+
+    [Fact]
     public async Task Swapping_languages_swaps_the_pair_and_the_texts()
     {
         var host = new DesktopTestHost();

@@ -24,12 +24,18 @@ public class OfflineModeTests
     internal static IHost BuildHost(string serverUrl, string folder)
     {
         var root = InfrastructureTestHost.RepositoryRoot;
-        var settings = Path.Combine(folder, "settings.json");
-        File.WriteAllText(settings, File.ReadAllText(Path.Combine(root, "stubs", "appsettings.Local.json"))
-            .Replace("http://127.0.0.1:5080/", serverUrl).Replace("ws://127.0.0.1:5080/", serverUrl.Replace("http", "ws")));
-        return ServiceRegistration.BuildHost(["--SettingsFile", settings, "--Storage:DatabasePath", Path.Combine(folder, "cylania.db"),
+        return ServiceRegistration.BuildHost(["--SettingsFile", WriteSettings(serverUrl, folder), "--Storage:DatabasePath", Path.Combine(folder, "cylania.db"),
             "--OfflineModels:BasePath", Path.Combine(folder, "models"), "--NativeSdk:ReleaseFolderPath", Path.Combine(root, "stubs", "run", "native"),
             "--NativeSdk:WorkerExecutablePath", InfrastructureTestHost.WorkerPath]);
+    }
+
+    /// <summary>The local settings with every URL pointed at <paramref name="serverUrl"/>, written into <paramref name="folder"/>.</summary>
+    internal static string WriteSettings(string serverUrl, string folder)
+    {
+        var settings = Path.Combine(folder, "settings.json");
+        File.WriteAllText(settings, File.ReadAllText(Path.Combine(InfrastructureTestHost.RepositoryRoot, "stubs", "appsettings.Local.json"))
+            .Replace("http://127.0.0.1:5080/", serverUrl).Replace("ws://127.0.0.1:5080/", serverUrl.Replace("http", "ws")));
+        return settings;
     }
 
     [Fact]

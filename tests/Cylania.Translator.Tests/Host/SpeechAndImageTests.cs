@@ -54,7 +54,7 @@ public class SpeechAndImageTests
     }
 
     [System.Runtime.InteropServices.DllImport("libc")]
-    private static extern int kill(int pid, int signal);
+    internal static extern int kill(int pid, int signal);
 
     private static void Run(string program, params string[] args)
     {
@@ -101,11 +101,18 @@ public class SpeechAndImageTests
     }
 
     /// <summary>Runs <paramref name="test"/> on the headless UI thread with DISPLAY on an Xvfb whose root window shows two printed lines.</summary>
-    private static async Task OnScreenWithText(Func<Task> test)
+    private static Task OnScreenWithText(Func<Task> test) => OnXvfb(async () =>
     {
         var image = Path.Combine(Folder, "two-languages.png");
         Run("convert", "-size", "700x220", "xc:white", "-font", "DejaVu-Sans", "-pointsize", "36", "-fill", "black",
             "-annotate", "+30+80", "hello world good friend", "-annotate", "+30+170", "Guten Morgen, mein Freund", image);
+        Run("display", "-window", "root", image);
+        await HeadlessUnitTestSession.GetOrStartForAssembly(typeof(TestApp).Assembly).Dispatch(async () => { await test(); return true; }, CancellationToken.None);
+    });
+
+    /// <summary>Runs <paramref name="test"/> with DISPLAY on an Xvfb of its own.</summary>
+    internal static async Task OnXvfb(Func<Task> test)
+    {
         var display = Enumerable.Range(70, 30).First(n => !File.Exists($"/tmp/.X11-unix/X{n}") && !File.Exists($"/tmp/.X{n}-lock"));
         using var xvfb = Process.Start("Xvfb", [$":{display}", "-screen", "0", "1200x800x24"]);
         var previous = Environment.GetEnvironmentVariable("DISPLAY");
@@ -113,8 +120,7 @@ public class SpeechAndImageTests
         try
         {
             await WaitUntil(() => File.Exists($"/tmp/.X11-unix/X{display}"));
-            Run("display", "-window", "root", image);
-            await HeadlessUnitTestSession.GetOrStartForAssembly(typeof(TestApp).Assembly).Dispatch(async () => { await test(); return true; }, CancellationToken.None);
+            await test();
         }
         finally
         {

@@ -1,5 +1,7 @@
 using System;
 using System.IO;
+using Avalonia.Controls.ApplicationLifetimes;
+using Avalonia.Threading;
 using Cylania.Translator.Application.Composition;
 using Cylania.Translator.Application.Contracts.Configuration;
 using Cylania.Translator.Application.Delivery;
@@ -52,6 +54,11 @@ public static class ServiceRegistration
         services.AddSingleton<IAppUpdateService, NoopUpdateService>();
         services.AddStandInDevices(configuration);
 #endif
-        return builder.Build();
+        var host = builder.Build();
+        // Ctrl+C and SIGTERM reach the host's console lifetime, which only stops the host: they end the program
+        // the way closing its main window does.
+        host.Services.GetRequiredService<IHostApplicationLifetime>().ApplicationStopping.Register(() => Dispatcher.UIThread.Post(() =>
+            (Avalonia.Application.Current?.ApplicationLifetime as IClassicDesktopStyleApplicationLifetime)?.Shutdown()));
+        return host;
     }
 }

@@ -39,6 +39,7 @@ public sealed partial class TextTranslationViewModel : ViewModelBase, IDisposabl
     private LanguagePair? _pair;
     private CancellationTokenSource? _pendingTranslation;
     private bool _suppressAutoTranslate;
+    private bool _pairChangeNotTranslated;
     private bool _openedFromSelection;
     private int _historyIndex = -1;
 
@@ -139,7 +140,9 @@ public sealed partial class TextTranslationViewModel : ViewModelBase, IDisposabl
 
     public void SetLanguagePair(Language source, Language target, bool isSourceAutoDetect, bool scheduleTranslate)
     {
-        var changed = _pair is null || _pair.Source.Code != source.Code || _pair.Target.Code != target.Code;
+        // A pick reaches here twice (through the shared store, then directly): the first, unscheduled call must not hide the change.
+        var changed = _pairChangeNotTranslated || _pair is null || _pair.Source.Code != source.Code || _pair.Target.Code != target.Code;
+        _pairChangeNotTranslated = changed && !scheduleTranslate;
         _pair = new LanguagePair(source, target);
         IsSourceAutoDetect = isSourceAutoDetect;
         OnPropertyChanged(nameof(SourceLanguageCode));
