@@ -25,6 +25,17 @@ using Microsoft.Extensions.Logging.Abstractions;
 
 namespace Cylania.Translator.Tests.Application;
 
+/// <summary>The one wait of the tests (imported everywhere by the project file): polls for up to 10 s, then asserts.</summary>
+internal static class Polling
+{
+    public static async Task WaitUntil(Func<bool> condition)
+    {
+        for (var i = 0; i < 200 && !condition(); i++)
+            await Task.Delay(50);
+        Assert.True(condition());
+    }
+}
+
 /// <summary>
 /// Composes the Application layer as the program does (AddApplicationServices) over in-memory
 /// doubles of the contracts that outer layers implement.

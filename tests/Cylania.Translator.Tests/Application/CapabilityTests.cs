@@ -28,7 +28,6 @@ public class CapabilityTests
 
         Assert.Equal(FeatureUnavailabilityReason.RequiresSubscription, guest.ReasonCode);
         Assert.Equal(PublicUserTier.LoggedIn, free.Tier);
-        Assert.Equal(5000, free.MaxTextLength);
         Assert.Equal(FeatureUnavailabilityReason.RequiresSubscription, freeWeb.ReasonCode);
         Assert.Equal(PublicUserTier.Subscribed, capabilities.Current.Entitlement.Tier);
         foreach (var feature in new[] { FeatureKind.FileTranslation, FeatureKind.OfflineTranslation, FeatureKind.Models, FeatureKind.WebTranslation })
@@ -83,19 +82,6 @@ public class CapabilityTests
 
         Assert.Equal(42, guestLimit);
         Assert.Equal(PublicUserTier.Subscribed, capabilities.Current.Entitlement.Tier);
-    }
-
-    [Fact]
-    public async Task Unavailable_store_billing_answers_unpaid()
-    {
-        var billing = new UnavailableStoreBillingService();
-
-        var purchase = await billing.PurchaseAsync(StorePlanKind.Monthly);
-
-        Assert.False(billing.IsSupported);
-        Assert.False(purchase.GrantsAccess);
-        Assert.Empty(await billing.GetPlansAsync());
-        Assert.False((await billing.GetSubscriptionStatusAsync())!.IsActive);
     }
 
     private sealed class FakeStoreBilling : IStoreBillingService

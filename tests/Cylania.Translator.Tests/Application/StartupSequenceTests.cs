@@ -44,13 +44,6 @@ public class StartupSequenceTests
         Assert.Equal(TimeSpan.FromSeconds(0.25), host.Get<RemoteConfigStateStore>().TranslationSendTime);
     }
 
-    private static async Task WaitUntil(Func<bool> condition)
-    {
-        for (var i = 0; i < 100 && !condition(); i++)
-            await Task.Delay(50);
-        Assert.True(condition());
-    }
-
     /// <summary>A seeder that fails, first-install analytics, a recording crash reporter and URL opener, and a remote config.</summary>
     private sealed class StartupFakes : IBundledModelSeeder, IAnalyticsService, ICrashReporter, IUrlOpener, IRemoteConfigProvider
     {

@@ -1,4 +1,3 @@
-using System.Collections.ObjectModel;
 using Cylania.Translator.Application.State;
 using Cylania.Translator.Application.Translation;
 using Cylania.Translator.Domain.Translation;
@@ -7,24 +6,6 @@ namespace Cylania.Translator.Tests.Application;
 
 public class TextTranslationTests
 {
-    [Fact]
-    public async Task Translation_is_cut_to_the_tier_limit_cached_and_written_to_history_once()
-    {
-        var host = new ApplicationTestHost();
-        host.Get<RemoteConfigStateStore>().Update(new RemoteConfigSnapshot(TimeSpan.Zero,
-            new ReadOnlyDictionary<string, string>(new Dictionary<string, string> { ["CharacterCountRequestLimitFreeNoLogin"] = "5" })));
-        var useCase = host.Get<TranslateTextUseCase>();
-        var request = new TranslationRequest("hello world", ApplicationTestHost.Pair("en", "de"));
-
-        var first = await useCase.ExecuteAsync(request);
-        var second = await host.Get<TranslateTextUseCase>().ExecuteAsync(request);
-
-        Assert.Equal("HELLO", first.Value!.TranslatedText);
-        Assert.Equal("HELLO", second.Value!.TranslatedText);
-        Assert.Equal("hello", Assert.Single(host.Provider.Requests).Text);
-        Assert.Equal("hello", Assert.Single(host.History.Entries).Request.Text);
-    }
-
     [Fact]
     public async Task Empty_text_sends_nothing_and_a_provider_failure_is_reported_without_history()
     {

@@ -18,13 +18,6 @@ namespace Cylania.Translator.Tests.Desktop;
 
 public class FileTranslationTests
 {
-    internal static async Task WaitUntil(Func<bool> condition)
-    {
-        for (var i = 0; i < 200 && !condition(); i++)
-            await Task.Delay(50);
-        Assert.True(condition());
-    }
-
     [Fact]
     public async Task Drops_on_the_main_window_refuse_oversized_and_unknown_files_and_ask_every_time_saves_where_the_user_picks()
     {

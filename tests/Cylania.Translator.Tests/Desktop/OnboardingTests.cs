@@ -18,8 +18,7 @@ public class OnboardingTests
         Assert.Equal((true, false), (onboarding.IsDemoPage, onboarding.NextCommand.CanExecute(null)));
 
         onboarding.ShowPopupTranslation("good day");
-        for (var i = 0; i < 100 && !onboarding.AgentVm.ReplaceCommand.CanExecute(null); i++)
-            await Task.Delay(50);
+        await WaitUntil(() => onboarding.AgentVm.ReplaceCommand.CanExecute(null));
         await onboarding.AgentVm.ReplaceCommand.ExecuteAsync(null);
         Assert.Equal(("GOOD DAY", "de_DE"), (onboarding.TranslationResult, host.App.Provider.Requests.Single().Pair.Target.Code));
 

@@ -14,6 +14,7 @@ using Cylania.Translator.Desktop.UI.Localization.Resources;
 using Cylania.Translator.Desktop.UI.Services.Abstractions;
 using Cylania.Translator.Desktop.UI.ViewModels;
 using Cylania.Translator.Desktop.UI.Views;
+using Cylania.Translator.Tests.Infrastructure;
 using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.Hosting;
 
@@ -26,11 +27,8 @@ public class SettingsTests
 {
     private static IHost RealHost(string folder)
     {
-        var root = AppContext.BaseDirectory;
-        while (!File.Exists(Path.Combine(root, "CylaniaTranslator.slnx")))
-            root = Path.GetDirectoryName(root)!;
         return ServiceRegistration.BuildHost(
-            ["--SettingsFile", Path.Combine(root, "stubs", "appsettings.Local.json"), "--Storage:DatabasePath", Path.Combine(folder, "cylania.db")]);
+            ["--SettingsFile", Path.Combine(InfrastructureTestHost.RepositoryRoot, "stubs", "appsettings.Local.json"), "--Storage:DatabasePath", Path.Combine(folder, "cylania.db")]);
     }
 
     private static string[] Texts(Window window) =>

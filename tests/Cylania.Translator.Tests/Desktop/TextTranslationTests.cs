@@ -5,13 +5,6 @@ namespace Cylania.Translator.Tests.Desktop;
 
 public class TextTranslationViewModelTests
 {
-    private static async Task WaitUntil(Func<bool> condition)
-    {
-        for (var i = 0; i < 100 && !condition(); i++)
-            await Task.Delay(50);
-        Assert.True(condition());
-    }
-
     [Fact]
     public async Task Typing_translates_after_the_pause_blank_text_sends_nothing_and_errors_show()
     {
@@ -35,7 +28,7 @@ public class TextTranslationViewModelTests
     }
 
     [Fact]
-    public async Task Text_over_the_guest_limit_is_cut_and_the_notice_shows()
+    public async Task Text_over_the_guest_limit_is_cut_the_notice_shows_and_the_same_cut_text_comes_from_the_cache_once_in_history()
     {
         var host = new DesktopTestHost();
         var text = host.Get<TextTranslationViewModel>();
@@ -49,6 +42,12 @@ public class TextTranslationViewModelTests
         await WaitUntil(() => text.HasTranslation);
         Assert.Equal(1500, host.App.Provider.Requests.Single().Text.Length);
         Assert.Equal($"VM_Limit_Guest:{1500:N0}", text.NoticeText);
+
+        text.TranslatedText = "";
+        text.SourceText = new string('a', 1601);
+        await WaitUntil(() => text.HasTranslation);
+        Assert.Single(host.App.Provider.Requests);
+        Assert.Single(host.App.History.Entries);
     }
 
     [Fact]

@@ -6,13 +6,6 @@ namespace Cylania.Translator.Tests.Desktop;
 
 public class TextWorkspaceTests
 {
-    private static async Task WaitUntil(Func<bool> condition)
-    {
-        for (var i = 0; i < 100 && !condition(); i++)
-            await Task.Delay(50);
-        Assert.True(condition());
-    }
-
     private static async Task<MainWindowViewModel> StartMainWindow(DesktopTestHost host)
     {
         var main = host.Get<MainWindowViewModel>();

@@ -6,6 +6,7 @@ using Cylania.Translator.Application.State;
 using Cylania.Translator.Desktop.Host.Composition;
 using Cylania.Translator.Desktop.UI.ViewModels;
 using Cylania.Translator.Domain.Enums;
+using Cylania.Translator.Tests.Infrastructure;
 using Microsoft.AspNetCore.Builder;
 using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.Hosting;
@@ -60,13 +61,6 @@ public class AccountAndUpgradeTests
         (account.Username, account.Email, account.Password, account.ConfirmPassword) = (email.Split('@')[0], email, "pw-1", "pw-1");
         await account.RegisterCommand.ExecuteAsync(null);
     }
-
-    private static async Task WaitUntil(Func<bool> condition)
-    {
-        for (var i = 0; i < 100 && !condition(); i++)
-            await Task.Delay(50);
-        Assert.True(condition());
-    }
 }
 
 /// <summary>
@@ -94,11 +88,8 @@ internal sealed class StandInProgram : IAsyncDisposable
         await server.StartAsync();
         var root = server.Urls.First().TrimEnd('/') + "/";
         var folder = Directory.CreateTempSubdirectory("cylania-standin-").FullName;
-        var repo = AppContext.BaseDirectory;
-        while (!File.Exists(Path.Combine(repo, "CylaniaTranslator.slnx")))
-            repo = Path.GetDirectoryName(repo)!;
         var settings = Path.Combine(folder, "settings.json");
-        File.WriteAllText(settings, File.ReadAllText(Path.Combine(repo, "stubs", "appsettings.Local.json"))
+        File.WriteAllText(settings, File.ReadAllText(Path.Combine(InfrastructureTestHost.RepositoryRoot, "stubs", "appsettings.Local.json"))
             .Replace("127.0.0.1:5080", new Uri(root).Authority));
         var host = ServiceRegistration.BuildHost(["--SettingsFile", settings, "--Storage:DatabasePath", Path.Combine(folder, "cylania.db"),
             "--OfflineModels:BasePath", Path.Combine(folder, "models")]);

@@ -37,9 +37,9 @@ public class DocumentTranslationTests
             var files = ActivatorUtilities.CreateInstance<FileTranslationViewModel>(host.Services, new OptionsDialog("en_GB", "de_DE"));
 
             files.AddDroppedFiles([txt, docx]);
-            await FileTranslationTests.WaitUntil(() => files.Jobs.Count == 2 && files.Jobs.All(j => j.IsCompleted));
+            await WaitUntil(() => files.Jobs.Count == 2 && files.Jobs.All(j => j.IsCompleted));
             var workflow = host.Services.GetRequiredService<FileTranslationWorkflow>();
-            await FileTranslationTests.WaitUntil(() => workflow.GetRecentHistoryAsync().Result.Count == 2);
+            await WaitUntil(() => workflow.GetRecentHistoryAsync().Result.Count == 2);
         }
         Assert.Equal("hallo gut freund", File.ReadAllText(Path.Combine(folder, "letter (de 2).txt")));
         using (var zip = ZipFile.OpenRead(Path.Combine(folder, "report (de).docx")))
@@ -48,11 +48,11 @@ public class DocumentTranslationTests
         using (var restarted = OfflineModeTests.BuildHost(url, folder))
         {
             var files = ActivatorUtilities.CreateInstance<FileTranslationViewModel>(restarted.Services, new OptionsDialog("en", "de"));
-            await FileTranslationTests.WaitUntil(() => files.Jobs.Count == 2);
+            await WaitUntil(() => files.Jobs.Count == 2);
             Assert.Equal(["letter (de 2).txt", "report (de).docx"], files.Jobs.Select(j => j.TranslatedFileName).Order());
             files.Jobs.Single(j => j.SourceFileName == "letter.txt").DeleteCommand.Execute(null);
             var workflow = restarted.Services.GetRequiredService<FileTranslationWorkflow>();
-            await FileTranslationTests.WaitUntil(() => workflow.GetRecentHistoryAsync().Result.Count == 1);
+            await WaitUntil(() => workflow.GetRecentHistoryAsync().Result.Count == 1);
         }
         await server.StopAsync();
     }

@@ -15,12 +15,8 @@ public class HostCompositionTests
     public void The_real_host_with_the_local_settings_resolves_every_window()
     {
         var folder = Directory.CreateTempSubdirectory("cylania-host-").FullName;
-        var root = AppContext.BaseDirectory;
-        while (!File.Exists(Path.Combine(root, "CylaniaTranslator.slnx")))
-            root = Path.GetDirectoryName(root)!;
-
         using var host = ServiceRegistration.BuildHost(
-            ["--SettingsFile", Path.Combine(root, "stubs", "appsettings.Local.json"), "--Storage:DatabasePath", Path.Combine(folder, "cylania.db")]);
+            ["--SettingsFile", Path.Combine(InfrastructureTestHost.RepositoryRoot, "stubs", "appsettings.Local.json"), "--Storage:DatabasePath", Path.Combine(folder, "cylania.db")]);
 
         TestApp.Run(() =>
         {

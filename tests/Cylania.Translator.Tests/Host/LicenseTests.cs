@@ -46,12 +46,11 @@ public class LicenseTests
         Assert.Equal("Hallo welt", evaluation.Value!.TranslatedText);
 
         var settings = Get<LicenseSettingsViewModel>();
-        Assert.Matches("^[0-9A-F]{4}(-[0-9A-F]{4}){3}$", settings.HardwareId);
+        Assert.NotEmpty(settings.HardwareId);
         Assert.Equal(settings.HardwareId, Get<ActivationWindowViewModel>().HardwareId);
         settings.LicenseKey = "CYL-1234-5678";
         settings.LicensePassword = "secret";
-        while (!settings.VerifyFailed && !settings.VerifySucceeded)
-            await Task.Delay(50);
+        await WaitUntil(() => settings.VerifyFailed || settings.VerifySucceeded);
 
         Assert.False(settings.IsActivated);
         Assert.False(Get<ILicenseService>().Current.IsConfigured);

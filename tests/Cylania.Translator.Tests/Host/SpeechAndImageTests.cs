@@ -46,13 +46,6 @@ public class SpeechAndImageTests
     private static readonly string Folder = Directory.CreateTempSubdirectory("cylania-speech-").FullName;
     private static readonly string Microphone = Path.Combine(Folder, "microphone.wav");
 
-    private static async Task WaitUntil(Func<bool> condition)
-    {
-        for (var i = 0; i < 200 && !condition(); i++)
-            await Task.Delay(50);
-        Assert.True(condition());
-    }
-
     [System.Runtime.InteropServices.DllImport("libc")]
     internal static extern int kill(int pid, int signal);
 

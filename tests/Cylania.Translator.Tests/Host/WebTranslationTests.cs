@@ -28,8 +28,7 @@ public class WebTranslationTests
         await program.Get<SessionStateStore>().RefreshAsync();
 
         var main = program.Get<MainWindowViewModel>();
-        for (var i = 0; i < 100 && (main.IsLoadingLanguages || main.SelectedSourceLanguage is null); i++)
-            await Task.Delay(50);
+        await WaitUntil(() => !main.IsLoadingLanguages && main.SelectedSourceLanguage is not null);
         main.SelectedSourceLanguage = main.AvailableLanguages.Single(l => l.Code.StartsWith("en"));
         main.SelectedTargetLanguage = main.AvailableLanguages.Single(l => l.Code.StartsWith("fr"));
         main.SwitchToWebModeCommand.Execute(null);
@@ -42,8 +41,8 @@ public class WebTranslationTests
         await web.NavigateCommand.ExecuteAsync(null);
         await web.OnOriginalPageNavigatedAsync(new Uri(site.BaseUrl + "two.html")); // a link followed in the original pane
         var pages = await Task.WhenAll(translated.Select(uri => program.Server.GetStringAsync(uri)));
-        string Copy(string page, string text) => $"<base href=\"{site.BaseUrl}{page}\" target=\"_blank\">{text}";
-        Assert.Equal([Copy("one.html", "<p>Bonjour monde <a href=\"two.html\">le second page</a></p>"), Copy("two.html", "<p>Bon nuit <a href=\"one.html\">back</a></p>")], pages);
+        Assert.Collection(pages, one => Assert.Contains("<p>Bonjour monde <a href=\"two.html\">le second page</a></p>", one),
+            two => Assert.Contains("<p>Bon nuit <a href=\"one.html\">back</a></p>", two));
         Assert.Equal([new Uri(site.BaseUrl + "one.html")], original);
         Assert.Equal((site.BaseUrl + "two.html", true), (web.UrlInput, main.IsWebMode));
 

@@ -17,13 +17,11 @@ internal sealed class InfrastructureTestHost : IDisposable
 {
     public string Folder { get; }
     public LoopbackServer Server { get; }
-    private readonly bool _ownsServer;
 
-    public InfrastructureTestHost(string? folder = null, LoopbackServer? server = null)
+    public InfrastructureTestHost()
     {
-        Folder = folder ?? Directory.CreateTempSubdirectory("cylania-infra-").FullName;
-        _ownsServer = server is null;
-        Server = server ?? new LoopbackServer();
+        Folder = Directory.CreateTempSubdirectory("cylania-infra-").FullName;
+        Server = new LoopbackServer();
         var configuration = new ConfigurationBuilder().AddInMemoryCollection(new Dictionary<string, string?>
         {
             ["Storage:DatabasePath"] = Path.Combine(Folder, "data", "cylania.db"),
@@ -57,11 +55,7 @@ internal sealed class InfrastructureTestHost : IDisposable
 
     public T Get<T>() where T : notnull => Services.GetRequiredService<T>();
 
-    public void Dispose()
-    {
-        if (_ownsServer)
-            Server.Dispose();
-    }
+    public void Dispose() => Server.Dispose();
 }
 
 /// <summary>An HttpListener on a free loopback port that records each request and answers through <see cref="Handler"/>.</summary>

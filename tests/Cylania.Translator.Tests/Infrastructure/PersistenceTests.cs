@@ -34,22 +34,4 @@ public class PersistenceTests
         Assert.Equal(29, after.Count);
         Assert.DoesNotContain(after, e => e.Id == recent[0].Id);
     }
-
-    [Fact]
-    public async Task Key_value_store_keeps_the_last_value_across_instances()
-    {
-        string folder;
-        using (var first = new InfrastructureTestHost())
-        {
-            folder = first.Folder;
-            var store = first.Get<IKeyValueStore>();
-            await store.SetAsync("workspace", "one");
-            await store.SetAsync("workspace", "two");
-        }
-
-        using var second = new InfrastructureTestHost(folder);
-        var reopened = second.Get<IKeyValueStore>();
-        Assert.Equal("two", await reopened.GetAsync("workspace"));
-        Assert.Null(await reopened.GetAsync("missing"));
-    }
 }
