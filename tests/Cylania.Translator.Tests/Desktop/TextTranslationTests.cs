@@ -54,12 +54,8 @@ public class TextTranslationViewModelTests
     public async Task Picking_another_language_in_a_picker_translates_the_text_again()
     {
         var host = new DesktopTestHost();
-        var main = host.Get<MainWindowViewModel>();
-        await WaitUntil(() => !main.IsLoadingLanguages);
-        main.SelectedSourceLanguage = main.AvailableLanguages.Single(l => l.Code == "en");
-        main.SelectedTargetLanguage = main.AvailableLanguages.Single(l => l.Code == "de");
-        main.Text.SourceText = "good morning";
-        await WaitUntil(() => host.App.Provider.Requests.Count == 1);
+        var main = await TextWorkspaceTests.StartMainWindow(host);
+        await TextWorkspaceTests.Translate(main, "en", "de", "good morning");
 
         main.TargetLanguagePicker.SelectedLanguage = main.AvailableLanguages.Single(l => l.Code == "fr");
         await WaitUntil(() => host.App.Provider.Requests.Count == 2);
@@ -73,12 +69,8 @@ public class TextTranslationViewModelTests
     public async Task Swapping_languages_swaps_the_pair_and_the_texts()
     {
         var host = new DesktopTestHost();
-        var main = host.Get<MainWindowViewModel>();
-        await WaitUntil(() => !main.IsLoadingLanguages);
-        main.SelectedSourceLanguage = main.AvailableLanguages.Single(l => l.Code == "en");
-        main.SelectedTargetLanguage = main.AvailableLanguages.Single(l => l.Code == "de");
-        main.Text.SourceText = "good morning";
-        await WaitUntil(() => main.Text.TranslatedText == "GOOD MORNING");
+        var main = await TextWorkspaceTests.StartMainWindow(host);
+        await TextWorkspaceTests.Translate(main, "en", "de", "good morning");
 
         main.SwapLanguagesCommand.Execute(null);
 

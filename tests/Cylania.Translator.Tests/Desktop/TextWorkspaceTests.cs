@@ -6,14 +6,14 @@ namespace Cylania.Translator.Tests.Desktop;
 
 public class TextWorkspaceTests
 {
-    private static async Task<MainWindowViewModel> StartMainWindow(DesktopTestHost host)
+    internal static async Task<MainWindowViewModel> StartMainWindow(DesktopTestHost host)
     {
         var main = host.Get<MainWindowViewModel>();
         await WaitUntil(() => !main.IsLoadingLanguages && main.SelectedSourceLanguage is not null);
         return main;
     }
 
-    private static async Task Translate(MainWindowViewModel main, string from, string to, string text)
+    internal static async Task Translate(MainWindowViewModel main, string from, string to, string text)
     {
         main.SelectedSourceLanguage = main.AvailableLanguages.Single(l => l.Code == from);
         main.SelectedTargetLanguage = main.AvailableLanguages.Single(l => l.Code == to);
