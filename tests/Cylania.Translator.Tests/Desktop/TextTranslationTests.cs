@@ -1,3 +1,4 @@
+using Cylania.Translator.Application.State;
 using Cylania.Translator.Desktop.UI.ViewModels;
 using Cylania.Translator.Tests.Application;
 
@@ -77,5 +78,11 @@ public class TextTranslationViewModelTests
         Assert.Equal(("de", "en"), (main.SelectedSourceLanguage!.Code, main.SelectedTargetLanguage!.Code));
         Assert.Equal(("GOOD MORNING", "good morning"), (main.Text.SourceText, main.Text.TranslatedText));
         Assert.Equal(("de", "en"), (main.Text.SourceLanguageCode, main.Text.TargetLanguageCode));
+
+        // Auto-detect is no target: with it as the source, swap changes nothing.
+        main.SourceLanguagePicker.SelectedLanguage = main.SourceLanguagePicker.FilteredLanguages.First(l => l.Code == "auto");
+        main.SwapLanguagesCommand.Execute(null);
+        Assert.Equal(("auto", "en"), (main.SelectedSourceLanguage!.Code, main.SelectedTargetLanguage!.Code));
+        Assert.Equal(("de", "en"), (host.Get<WorkspaceStateStore>().CurrentPair.Source.Code, host.Get<WorkspaceStateStore>().CurrentPair.Target.Code));
     }
 }

@@ -137,6 +137,13 @@ internal sealed class WindowCoordinator : IWindowCoordinator
 
     public void HideWindow<TViewModel>() where TViewModel : ViewModelBase
     {
+        // The open-window map is the UI thread's: look the window up there.
+        if (!Dispatcher.UIThread.CheckAccess())
+        {
+            Dispatcher.UIThread.Post(HideWindow<TViewModel>);
+            return;
+        }
+
         if (!_openWindows.TryGetValue(typeof(TViewModel), out Window? window))
         {
             return;
@@ -154,6 +161,13 @@ internal sealed class WindowCoordinator : IWindowCoordinator
 
     public void UnhideWindow<TViewModel>() where TViewModel : ViewModelBase
     {
+        // The open-window map is the UI thread's: look the window up there.
+        if (!Dispatcher.UIThread.CheckAccess())
+        {
+            Dispatcher.UIThread.Post(UnhideWindow<TViewModel>);
+            return;
+        }
+
         if (!_openWindows.TryGetValue(typeof(TViewModel), out Window? window))
         {
             return;

@@ -296,6 +296,9 @@ public sealed partial class MainWindowViewModel : ViewModelBase, IDisposable
     [RelayCommand]
     private void SwapLanguages()
     {
+        // Auto-detect is no translation target: with it chosen there is nothing to swap.
+        if (SelectedSourceLanguage?.Code == "auto") return;
+
         // Swap displayed languages
         var oldSource = SelectedTargetLanguage;
         var oldTarget = SelectedSourceLanguage;

@@ -341,8 +341,8 @@ public sealed partial class ShortcutsSettingsViewModel : ViewModelBase
     {
         try
         {
-            var storedTranslation = await _store.GetAsync(TranslationHotkeyStoreKey).ConfigureAwait(false);
-            var storedProcessing = await _store.GetAsync(ScreenCaptureHotkeyStoreKey).ConfigureAwait(false);
+            var storedTranslation = await _store.GetAsync(TranslationHotkeyStoreKey);
+            var storedProcessing = await _store.GetAsync(ScreenCaptureHotkeyStoreKey);
 
             var translation = string.IsNullOrWhiteSpace(storedTranslation)
                 ? DefaultTranslationShortcut

@@ -106,6 +106,8 @@ public sealed partial class VoiceAndCaptureViewModel : ViewModelBase, IDisposabl
         _workspaceState.ProviderKindChanged -= OnProviderKindChanged;
         try { _speechCts?.Cancel(); }
         catch (ObjectDisposedException) { }
+        try { _recordingCts?.Cancel(); }
+        catch (ObjectDisposedException) { }
     }
 
     internal void AttachTextWorkspace(TextTranslationViewModel text)

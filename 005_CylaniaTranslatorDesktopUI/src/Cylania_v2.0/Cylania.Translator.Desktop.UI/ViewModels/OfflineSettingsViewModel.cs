@@ -46,6 +46,7 @@ public sealed partial class OfflineSettingsViewModel : ViewModelBase, IDisposabl
     private bool _isOfflineModeAllowed;
 
     private bool _hasCatalogSnapshot;
+    private bool _catalogRefreshPending;
     private int _installedModelCount;
     private int _availablePackCount;
 
@@ -171,6 +172,8 @@ public sealed partial class OfflineSettingsViewModel : ViewModelBase, IDisposabl
     {
         if (IsCatalogLoading)
         {
+            // Refresh again once the running one ends: it may have read the catalog before this change.
+            _catalogRefreshPending = true;
             return;
         }
 
@@ -193,6 +196,11 @@ public sealed partial class OfflineSettingsViewModel : ViewModelBase, IDisposabl
         finally
         {
             IsCatalogLoading = false;
+            if (_catalogRefreshPending)
+            {
+                _catalogRefreshPending = false;
+                _ = RefreshCatalogAsync();
+            }
         }
     }
 

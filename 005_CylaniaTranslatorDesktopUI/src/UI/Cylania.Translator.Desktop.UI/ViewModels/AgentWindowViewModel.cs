@@ -97,6 +97,7 @@ public sealed partial class AgentWindowViewModel : ViewModelBase, IDisposable
     {
         var cts = Interlocked.Exchange(ref _cts, new CancellationTokenSource());
         cts.Cancel();
+        cts.Dispose();
 
         var ct = _cts.Token;
         IsTranslating = true;

@@ -109,8 +109,15 @@ public sealed partial class AppLanguageViewModel : ViewModelBase
 
     private async Task ApplyAsync(string cultureCode)
     {
-        await _store.SetAsync(KeyAppLanguage, cultureCode);
-        SeedFirstLaunchTarget(cultureCode);
+        try
+        {
+            await _store.SetAsync(KeyAppLanguage, cultureCode);
+            SeedFirstLaunchTarget(cultureCode);
+        }
+        catch (System.Exception ex)
+        {
+            _logger.LogWarning(ex, "Failed to persist the UI language {CultureCode}.", cultureCode);
+        }
     }
 
     private void SeedFirstLaunchTarget(string cultureCode)

@@ -198,6 +198,7 @@ public sealed partial class GeneralSettingsViewModel : ViewModelBase
         LaunchAtStartup = true;
         SavePathPolicy = SavePathPolicy.AskEveryTime;
         SaveFolder = _fileSystem.DownloadsDirectory;
+        _ = _store.SetAsync(KeySaveFolder, SaveFolder);
         SelectionTranslationTarget = SelectionTranslationTarget.PopupWindow;
     }
 
