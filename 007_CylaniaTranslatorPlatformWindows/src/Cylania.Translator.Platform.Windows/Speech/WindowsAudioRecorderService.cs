@@ -83,6 +83,11 @@ internal sealed class WindowsAudioRecorderService : IAudioRecorderService
                 _logger.LogDebug(ex, "Audio capture stop failed (stream may be empty after immediate cancel).");
             }
         }
+        catch
+        {
+            memStream.Dispose();
+            throw;
+        }
         finally
         {
             capture.Dispose();

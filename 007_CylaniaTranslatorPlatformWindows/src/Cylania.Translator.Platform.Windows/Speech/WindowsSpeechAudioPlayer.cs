@@ -14,6 +14,7 @@ internal sealed class WindowsSpeechAudioPlayer : ISpeechAudioPlayer
 {
     private readonly SemaphoreSlim _gate = new(1, 1);
     private WinPlayback.MediaPlayer? _player;
+    private TaskCompletionSource? _playback;
 
     public async Task PlayAsync(byte[] audioBytes, CancellationToken ct = default)
     {
@@ -23,7 +24,7 @@ internal sealed class WindowsSpeechAudioPlayer : ISpeechAudioPlayer
         try
         {
             ct.ThrowIfCancellationRequested();
-            var iras = new WinStorage.InMemoryRandomAccessStream();
+            using var iras = new WinStorage.InMemoryRandomAccessStream();
             using (var writer = new WinStorage.DataWriter(iras))
             {
                 writer.WriteBytes(audioBytes);
@@ -33,8 +34,8 @@ internal sealed class WindowsSpeechAudioPlayer : ISpeechAudioPlayer
 
             iras.Seek(0);
 
-            var tcs = new TaskCompletionSource(TaskCreationOptions.RunContinuationsAsynchronously);
-            _player = new WinPlayback.MediaPlayer();
+            var tcs = _playback = new TaskCompletionSource(TaskCreationOptions.RunContinuationsAsynchronously);
+            using var player = _player = new WinPlayback.MediaPlayer();
 
             void OnEnded(WinPlayback.MediaPlayer _, object __) => tcs.TrySetResult();
             void OnFailed(WinPlayback.MediaPlayer _, WinPlayback.MediaPlayerFailedEventArgs e) =>
@@ -66,5 +67,7 @@ internal sealed class WindowsSpeechAudioPlayer : ISpeechAudioPlayer
     {
         _player?.Pause();
         _player = null;
+        // Pausing raises no MediaEnded: end the running call here, or it holds the gate.
+        _playback?.TrySetCanceled();
     }
 }

@@ -16,6 +16,7 @@ internal sealed class WindowsSpeechService : ISpeechService, IDisposable
     private readonly SemaphoreSlim _gate = new(1, 1);
     private readonly ILocalizationService _localization;
     private WinPlayback.MediaPlayer? _player;
+    private TaskCompletionSource? _playback;
 
     public WindowsSpeechService(ILocalizationService localization)
     {
@@ -44,11 +45,11 @@ internal sealed class WindowsSpeechService : ISpeechService, IDisposable
                     "ms-settings:speech",
                     _localization.Format("Err_Tts_VoiceNotFound", languageCode));
 
-            var stream = await _synth.SynthesizeTextToStreamAsync(text).AsTask(ct).ConfigureAwait(false);
+            using var stream = await _synth.SynthesizeTextToStreamAsync(text).AsTask(ct).ConfigureAwait(false);
             ct.ThrowIfCancellationRequested();
 
-            var tcs = new TaskCompletionSource(TaskCreationOptions.RunContinuationsAsynchronously);
-            _player = new WinPlayback.MediaPlayer();
+            var tcs = _playback = new TaskCompletionSource(TaskCreationOptions.RunContinuationsAsynchronously);
+            using var player = _player = new WinPlayback.MediaPlayer();
 
             void OnEnded(WinPlayback.MediaPlayer _, object __) => tcs.TrySetResult();
             void OnFailed(WinPlayback.MediaPlayer _, WinPlayback.MediaPlayerFailedEventArgs e) =>
@@ -80,6 +81,8 @@ internal sealed class WindowsSpeechService : ISpeechService, IDisposable
     {
         _player?.Pause();
         _player = null;
+        // Pausing raises no MediaEnded: end the running call here, or it holds the gate.
+        _playback?.TrySetCanceled();
     }
 
     private bool TrySelectVoiceForLanguage(string? languageCode)

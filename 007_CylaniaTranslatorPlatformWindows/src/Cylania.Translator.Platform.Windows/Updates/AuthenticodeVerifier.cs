@@ -32,7 +32,9 @@ internal static class AuthenticodeVerifier
             {
                 cbStruct = (uint)Marshal.SizeOf<WinTrustData>(),
                 dwUIChoice = 2,     // WTD_UI_NONE
+                fdwRevocationChecks = 1, // WTD_REVOKE_WHOLECHAIN
                 dwUnionChoice = 1,  // WTD_CHOICE_FILE
+                dwProvFlags = 0x80, // WTD_REVOCATION_CHECK_CHAIN_EXCLUDE_ROOT
                 pFile = fileInfoPtr,
             };
             var action = GenericVerifyV2;
