@@ -18,7 +18,11 @@ public sealed class TranslationCacheService
 
     public bool IsCached(string cacheKey) => _cache.ContainsKey(cacheKey);
 
-    public void Clear() => _cache.Clear();
+    public void Clear()
+    {
+        _cache.Clear();
+        _cacheInsertionOrder.Clear();
+    }
 
     public Task<TranslationResult> GetOrTranslateAsync(
         string cacheKey,

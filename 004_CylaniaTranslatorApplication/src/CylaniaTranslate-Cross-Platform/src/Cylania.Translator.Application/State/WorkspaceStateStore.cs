@@ -94,8 +94,8 @@ public sealed class WorkspaceStateStore
         // The first resolve after start begins from the pair saved by the last session.
         if (!_savedPairRestored)
         {
-            _savedPairRestored = true;
             var saved = await RestoreProviderPairAsync(languages, ct);
+            _savedPairRestored = true;
             if (saved.Source is not null && saved.Target is not null)
             {
                 referencePair = new LanguagePair(saved.Source, saved.Target);
@@ -228,7 +228,7 @@ public sealed class WorkspaceStateStore
                 source?.Code);
             return (source, target);
         }
-        catch (Exception ex)
+        catch (Exception ex) when (ex is not OperationCanceledException)
         {
             _logger.LogWarning(ex, "Failed to restore the persisted language pair for provider {Provider}.", _activeProviderKind);
             return (null, null);
