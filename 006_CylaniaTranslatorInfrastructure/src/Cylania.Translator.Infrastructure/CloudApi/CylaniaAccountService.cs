@@ -148,6 +148,8 @@ internal sealed class CylaniaAccountService : IAccountService
         };
         var response = await PostFormAsync<AuthApiResponse>(_forgotUrl, fields, basicAuth: true, ct: ct);
         if (response is null) return NetworkError();
+        if (response.ErrorMessage is not null)
+            return Result.Fail(new OperationError(ErrorKind.Unknown, "FORGOT_PASSWORD_FAILED", response.ErrorMessage));
         return Result.Ok();
     }
 

@@ -68,6 +68,7 @@ internal sealed class CylaniaCloudProvider : ITranslationProvider, IDocumentTran
             response = await _http.PostAsJsonAsync("translate", body, ct);
         }
         sw.Stop();
+        using var ownedResponse = response;
 
         response.EnsureSuccessStatusCode();
 
