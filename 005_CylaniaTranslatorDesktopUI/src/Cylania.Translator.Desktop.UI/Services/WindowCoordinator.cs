@@ -149,14 +149,7 @@ internal sealed class WindowCoordinator : IWindowCoordinator
             return;
         }
 
-        if (Dispatcher.UIThread.CheckAccess())
-        {
-            window.Hide();
-        }
-        else
-        {
-            Dispatcher.UIThread.Post(() => window.Hide());
-        }
+        window.Hide();
     }
 
     public void UnhideWindow<TViewModel>() where TViewModel : ViewModelBase
@@ -173,14 +166,7 @@ internal sealed class WindowCoordinator : IWindowCoordinator
             return;
         }
 
-        if (Dispatcher.UIThread.CheckAccess())
-        {
-            window.Show();
-        }
-        else
-        {
-            Dispatcher.UIThread.Post(() => window.Show());
-        }
+        window.Show();
     }
 
     public void HideAllWindows()
