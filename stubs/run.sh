@@ -11,4 +11,4 @@ dotnet stubs/CloudServer/bin/Debug/net10.0/CloudServer.dll --urls http://127.0.0
 server=$!
 trap 'kill $server' EXIT
 until curl -s -o /dev/null http://127.0.0.1:5080/; do sleep 0.3; done
-dotnet 001_DesktopHost/bin/Debug/net10.0/Cylania.Translator.Desktop.Host.dll --SettingsFile stubs/appsettings.Local.json "$@"
+dotnet src/Cylania.Translator.Desktop.Host/bin/Debug/net10.0/Cylania.Translator.Desktop.Host.dll --SettingsFile stubs/appsettings.Local.json "$@"

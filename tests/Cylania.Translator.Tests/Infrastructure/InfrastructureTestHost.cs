@@ -42,7 +42,7 @@ internal sealed class InfrastructureTestHost : IDisposable
     public static string RepositoryRoot { get; } = FindRepositoryRoot();
 
     /// <summary>The program's own build (bin/&lt;configuration&gt;/net10.0, as this one), run by dotnet with its runtime config.</summary>
-    public static string WorkerPath { get; } = Path.Combine(RepositoryRoot, "001_DesktopHost",
+    public static string WorkerPath { get; } = Path.Combine(RepositoryRoot, "src", "Cylania.Translator.Desktop.Host",
         Path.GetRelativePath(Path.Combine(RepositoryRoot, "tests", "Cylania.Translator.Tests"), AppContext.BaseDirectory), "Cylania.Translator.Desktop.Host.dll");
 
     private static string FindRepositoryRoot()

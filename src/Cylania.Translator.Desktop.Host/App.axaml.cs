@@ -5,13 +5,11 @@ using Avalonia;
 using Avalonia.Controls;
 using Avalonia.Controls.ApplicationLifetimes;
 using Avalonia.Markup.Xaml;
-using Avalonia.Media.Imaging;
 using Avalonia.Platform;
 using Avalonia.Threading;
 using Cylania.Translator.Application.Contracts.Lifecycle;
 using Cylania.Translator.Application.Policies;
 using Cylania.Translator.Desktop.Host.Composition;
-using Cylania.Translator.Desktop.Host.SingleInstance;
 using Cylania.Translator.Desktop.UI.Services.Abstractions;
 using Cylania.Translator.Desktop.UI.ViewModels;
 using Cylania.Translator.Desktop.UI.Views;
@@ -25,7 +23,7 @@ namespace Cylania.Translator.Desktop.Host;
 [ExcludeFromCodeCoverage]
 public class App : Avalonia.Application
 {
-    private Microsoft.Extensions.Hosting.IHost? _host;
+    private IHost? _host;
     private bool _isExiting;
     private ITrayPresentationService? _tray;
 
@@ -115,7 +113,7 @@ public class App : Avalonia.Application
         UnhandledExceptionBridge.InitializeAvaloniaHandlers();
         base.OnFrameworkInitializationCompleted();
 
-        var lifetime = _host.Services.GetRequiredService<Microsoft.Extensions.Hosting.IHostApplicationLifetime>();
+        var lifetime = _host.Services.GetRequiredService<IHostApplicationLifetime>();
         var startup = _host.Services.GetRequiredService<IStartupOrchestrator>();
         _ = Task.Run(() => startup.RunBackgroundInitAsync(lifetime.ApplicationStopping), lifetime.ApplicationStopping);
     }
@@ -130,7 +128,7 @@ public class App : Avalonia.Application
             using var stream = AssetLoader.Open(new Uri("avares://Cylania.Translator.Desktop.Host/Assets/icon.ico"));
             return new WindowIcon(stream);
         }
-        catch (System.Exception ex)
+        catch (Exception ex)
         {
             Log.Warning(ex, "Could not load tray icon; tray icon will have no image.");
             return null;
@@ -159,7 +157,7 @@ public class App : Avalonia.Application
                 onboarding.Show(mainWindow);
             }
         }
-        catch (System.Exception ex)
+        catch (Exception ex)
         {
             Log.Warning(ex, "Could not show onboarding window.");
             firstLaunch.MarkCompleted();
@@ -196,7 +194,7 @@ public class App : Avalonia.Application
                 activation.Show(mainWindow);
             }
         }
-        catch (System.Exception ex)
+        catch (Exception ex)
         {
             Log.Warning(ex, "Could not show activation window.");
             firstLaunch.MarkCompleted();
@@ -221,7 +219,7 @@ public class App : Avalonia.Application
 
         // Hide the tray icon first so a stale Windows tray entry is not left behind while the host stops.
         try { _tray?.NotifyAppExiting(); }
-        catch (System.Exception ex) { Log.Warning(ex, "Tray teardown failed; continuing with shutdown."); }
+        catch (Exception ex) { Log.Warning(ex, "Tray teardown failed; continuing with shutdown."); }
 
         _ = Task.Run(() => AppShutdown.StopHostAndExitAsync(_host, 0, Environment.Exit));
     }
