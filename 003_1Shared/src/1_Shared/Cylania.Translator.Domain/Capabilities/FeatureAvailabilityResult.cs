@@ -1,5 +1,0 @@
-using Cylania.Translator.Domain.Enums;
-
-namespace Cylania.Translator.Domain.Capabilities;
-
-public record FeatureAvailabilityResult(FeatureKind Feature, bool IsAvailable, string? UnavailabilityReason, CapabilityProviderKind? ResolvedProviderKind, Enums.FeatureUnavailabilityReason ReasonCode = Enums.FeatureUnavailabilityReason.None);
