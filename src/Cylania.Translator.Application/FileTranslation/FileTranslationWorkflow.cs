@@ -88,7 +88,7 @@ public sealed class FileTranslationWorkflow
                 plan = PlanInFolder(string.IsNullOrWhiteSpace(specifiedFolder) ? DefaultDownloadsFolder : specifiedFolder!, baseName, lang, ext);
                 break;
             default:
-                plan = new FileSavePlan(Path.Combine(_fileSystem.TempDirectory, $"lx_{Guid.NewGuid():N}{ext}"), (string?)null);
+                plan = new FileSavePlan(Path.Combine(_fileSystem.TempDirectory, $"lx_{Guid.NewGuid():N}{ext}"), null);
                 break;
         }
 

@@ -32,7 +32,7 @@ public sealed class BackgroundJobCoordinator : IBackgroundJobCoordinator
         // One gate per kind, sized by the handler's own ceiling — so the
         // document-translate queue and the model-download queue run
         // independently, while a mass batch (e.g. 50 PDFs) still only ever has
-        // `MaxConcurrency` PDBox renders in flight at once. `MaxConcurrency`
+        // `MaxConcurrency` document translations in flight at once. `MaxConcurrency`
         // <= 0 means "unbounded"; those kinds get no gate and run their
         // handlers without waiting.
         //

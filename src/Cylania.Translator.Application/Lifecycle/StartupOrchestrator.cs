@@ -136,7 +136,7 @@ internal sealed class StartupOrchestrator : IStartupOrchestrator
         return Task.CompletedTask;
     }
 
-    private void OnFirstInstallConfigReceived(object? sender, State.RemoteConfigSnapshot snapshot)
+    private void OnFirstInstallConfigReceived(object? sender, RemoteConfigSnapshot snapshot)
     {
         _remoteConfigState.Changed -= OnFirstInstallConfigReceived;
         if (snapshot.Parameters.TryGetValue("InstallThankPageFirstOpen", out var url) && !string.IsNullOrWhiteSpace(url))
@@ -165,7 +165,7 @@ internal sealed class StartupOrchestrator : IStartupOrchestrator
         }
     }
 
-    private void OnSessionChanged(object? sender, State.SessionSnapshot snapshot)
+    private void OnSessionChanged(object? sender, SessionSnapshot snapshot)
     {
         var user = snapshot.Profile;
         _crashReporter.SetUser(user?.Id.ToString(), user?.Email);

@@ -4,7 +4,7 @@ namespace Cylania.Translator.Application.Orchestration.BackgroundJobs;
 
 /// <summary>
 /// Payload passed to <see cref="BackgroundJobCoordinator.Enqueue(Cylania.Translator.Domain.Enums.BackgroundJobKind, object?, string?, string?)"/>
-/// for a kind = OfflineModelDownload job. Holds the package being installed so
+/// for a kind = ModelDownload job. Holds the package being installed so
 /// the handler can call <see cref="IOfflineModelPackageInstaller.InstallAsync"/>
 /// without looking anything up from its own state.
 /// </summary>

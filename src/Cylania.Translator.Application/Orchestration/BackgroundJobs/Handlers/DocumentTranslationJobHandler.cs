@@ -30,9 +30,9 @@ internal sealed class DocumentTranslationJobHandler : IBackgroundJobHandler
 
     /// <inheritdoc />
     /// <remarks>
-    /// Cap of 2 PDBox renders in flight. The coordinator opens a
+    /// Cap of 2 document translations in flight. The coordinator opens a
     /// <c>SemaphoreSlim(2)</c> gate for this kind so a mass batch (e.g. 50 PDFs)
-    /// queues at the gate instead of spawning 50 heavy PDBox workers at once.
+    /// queues at the gate instead of spawning 50 heavy document workers at once.
     /// Kept small — this is a memory/CPU safety cap, NOT a throughput setting —
     /// so it belongs here in code rather than as a user knob in Settings.
     /// </remarks>
