@@ -18,7 +18,7 @@ internal sealed class ClipboardService : IClipboardService
         var clipboard = ResolveClipboard();
         return clipboard is null
             ? null
-            : await clipboard!.TryGetTextAsync();
+            : await clipboard.TryGetTextAsync();
     }
 
     public async Task SetTextAsync(string text, CancellationToken ct = default)

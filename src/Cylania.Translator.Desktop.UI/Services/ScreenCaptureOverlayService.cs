@@ -52,8 +52,7 @@ internal sealed class ScreenCaptureOverlayService : IScreenCaptureOverlayService
 
             try
             {
-                PixelRect? result = await tcs.Task;
-                return result;
+                return await tcs.Task;
             }
             finally
             {

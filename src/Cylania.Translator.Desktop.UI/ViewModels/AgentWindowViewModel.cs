@@ -73,10 +73,10 @@ public sealed partial class AgentWindowViewModel : ViewModelBase, IDisposable
     public bool HasTranslatedText => !string.IsNullOrWhiteSpace(TranslatedText);
     public bool CanReplace => HasTranslatedText && (_externalTextInsertion.IsSupported || ReplaceOverride is not null);
 
-    /// <summary>Test seam: when set, the Replace action invokes this instead of inserting into the foreign app.</summary>
+    /// <summary>When set (the onboarding demo), the Replace action invokes this instead of inserting into the foreign app.</summary>
     public Func<string, Task>? ReplaceOverride { get; set; }
 
-    /// <summary>Test seam: when set, Close invokes this instead of closing the window.</summary>
+    /// <summary>When set (the onboarding demo), Close invokes this instead of closing the window.</summary>
     public Action? CloseOverride { get; set; }
 
     public event Action<PixelPoint>? RepositionRequested;
@@ -201,8 +201,7 @@ public sealed partial class AgentWindowViewModel : ViewModelBase, IDisposable
     {
         IsTargetPickerOpen = false;
         var current = _workspaceState.CurrentPair;
-        var newPair = new LanguagePair(current.Source, lang);
-        _workspaceState.CurrentPair = newPair;
+        _workspaceState.CurrentPair = new LanguagePair(current.Source, lang);
     }
 
     private void OnPairChanged(object? sender, LanguagePair pair)

@@ -120,11 +120,11 @@ public sealed partial class FileTranslationJobViewModel : ViewModelBase
     {
         var src = catalog.FindByCode(SourceLangCode);
         if (src is not null)
-            SourceLangName = Cylania.Translator.Desktop.UI.Localization.LanguageDisplayNames.GetDisplayName(src);
+            SourceLangName = LanguageDisplayNames.GetDisplayName(src);
 
         var tgt = catalog.FindByCode(TargetLangCode);
         if (tgt is not null)
-            TargetLangName = Cylania.Translator.Desktop.UI.Localization.LanguageDisplayNames.GetDisplayName(tgt);
+            TargetLangName = LanguageDisplayNames.GetDisplayName(tgt);
     }
 
     /// <summary>
@@ -133,8 +133,8 @@ public sealed partial class FileTranslationJobViewModel : ViewModelBase
     /// </summary>
     protected override void OnCultureChanged()
     {
-        SourceLangName = Cylania.Translator.Desktop.UI.Localization.LanguageDisplayNames.GetDisplayNameOrCode(SourceLangCode);
-        TargetLangName = Cylania.Translator.Desktop.UI.Localization.LanguageDisplayNames.GetDisplayNameOrCode(TargetLangCode);
+        SourceLangName = LanguageDisplayNames.GetDisplayNameOrCode(SourceLangCode);
+        TargetLangName = LanguageDisplayNames.GetDisplayNameOrCode(TargetLangCode);
         OnPropertyChanged(nameof(StatusLabel));
         OnPropertyChanged(nameof(SourceFileStatusText));
         OnPropertyChanged(nameof(TranslatedFileStatusText));

@@ -92,9 +92,9 @@ public sealed partial class FileTranslationOptionsViewModel : ViewModelBase
     [RelayCommand]
     private void SwapLanguages()
     {
-        var temp = SelectedTarget;
+        var previousTarget = SelectedTarget;
         var previousSource = SelectedSource;
-        SelectedSource = temp;
+        SelectedSource = previousTarget;
         SelectedTarget = previousSource;
     }
 

@@ -106,7 +106,7 @@ public sealed partial class HistoryPanelViewModel : ViewModelBase
         // The catalog can refresh while the panel is open; reload the rows
         // so language names follow without forcing the user to close /
         // reopen the surface.
-        catalog.LanguagesChanged += (_, _) => ViewModelBase.PostToUiThread(() =>
+        catalog.LanguagesChanged += (_, _) => PostToUiThread(() =>
         {
             if (_hasLoadedEntries) LoadAsync();
         });

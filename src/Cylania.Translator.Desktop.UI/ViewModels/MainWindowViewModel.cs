@@ -88,8 +88,8 @@ public sealed partial class MainWindowViewModel : ViewModelBase, IDisposable
         text.ActivationRequested += (_, _) => Mode = MainWindowMode.Text;
         text.HistoryLanguagesRequested += (_, pair) =>
         {
-            var source = _languageCatalog.FindByCode(pair.Item1);
-            var target = _languageCatalog.FindByCode(pair.Item2);
+            var source = _languageCatalog.FindByCode(pair.SourceCode);
+            var target = _languageCatalog.FindByCode(pair.TargetCode);
             if (source is not null)
             {
                 SelectedSourceLanguage = source;
@@ -300,12 +300,12 @@ public sealed partial class MainWindowViewModel : ViewModelBase, IDisposable
         if (SelectedSourceLanguage?.Code == "auto") return;
 
         // Swap displayed languages
-        var oldSource = SelectedTargetLanguage;
-        var oldTarget = SelectedSourceLanguage;
+        var previousTarget = SelectedTargetLanguage;
+        var previousSource = SelectedSourceLanguage;
 
         // Set selections explicitly (idempotent)
-        SelectedSourceLanguage = oldSource;
-        SelectedTargetLanguage = oldTarget;
+        SelectedSourceLanguage = previousTarget;
+        SelectedTargetLanguage = previousSource;
 
         // Swap texts for active tab
         Text.SwapTexts();

@@ -283,18 +283,18 @@ public sealed partial class OfflineSettingsViewModel : ViewModelBase, IDisposabl
         var existingById = AvailableLanguagePacks.ToDictionary(
             item => item.Id,
             StringComparer.OrdinalIgnoreCase);
-        var groups = new List<OfflineLanguagePackItemViewModel>(snapshot.Packages.Count);
+        var packs = new List<OfflineLanguagePackItemViewModel>(snapshot.Packages.Count);
 
         foreach (var package in snapshot.Packages)
         {
             if (existingById.TryGetValue(package.Id, out var existing))
             {
                 existing.RefreshFromPackage(package);
-                groups.Add(existing);
+                packs.Add(existing);
                 continue;
             }
 
-            groups.Add(new OfflineLanguagePackItemViewModel(
+            packs.Add(new OfflineLanguagePackItemViewModel(
                 package,
                 DownloadLanguagePackAsync,
                 DeleteLanguagePackAsync,
@@ -305,9 +305,9 @@ public sealed partial class OfflineSettingsViewModel : ViewModelBase, IDisposabl
         IsOfflineAvailable = snapshot.InstalledModelPairs.Count > 0;
         _hasCatalogSnapshot = true;
         _installedModelCount = snapshot.InstalledModelPairs.Count;
-        _availablePackCount = groups.Count;
+        _availablePackCount = packs.Count;
         ActivationStatus = BuildActivationStatus();
-        AvailableLanguagePacks = groups
+        AvailableLanguagePacks = packs
             .OrderByDescending(p => p.IsInstalled || p.IsDownloading || p.IsRemoving || p.HasError)
             .ThenBy(p => p.DisplayName, StringComparer.CurrentCultureIgnoreCase)
             .ToList();
@@ -337,7 +337,7 @@ public sealed partial class OfflineSettingsViewModel : ViewModelBase, IDisposabl
     {
         _downloadJobPackageMap[snapshot.Id] = packageId;
 
-        var toastOnly = snapshot.Status == BackgroundJobStatus.Running
+        var progressOnly = snapshot.Status == BackgroundJobStatus.Running
                         && _activeDownloadProgressByPackageId.ContainsKey(packageId);
 
         if (snapshot.Status is BackgroundJobStatus.Queued or BackgroundJobStatus.Running)
@@ -370,7 +370,7 @@ public sealed partial class OfflineSettingsViewModel : ViewModelBase, IDisposabl
             _ => snapshot.Progress.StatusMessage ?? snapshot.DisplayName
         };
 
-        if (toastOnly)
+        if (progressOnly)
         {
             AvailableLanguagePacks
                 .FirstOrDefault(p => string.Equals(p.Id, packageId, StringComparison.OrdinalIgnoreCase))

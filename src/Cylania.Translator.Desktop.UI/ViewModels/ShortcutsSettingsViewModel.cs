@@ -342,19 +342,19 @@ public sealed partial class ShortcutsSettingsViewModel : ViewModelBase
         try
         {
             var storedTranslation = await _store.GetAsync(TranslationHotkeyStoreKey);
-            var storedProcessing = await _store.GetAsync(ScreenCaptureHotkeyStoreKey);
+            var storedScreenCapture = await _store.GetAsync(ScreenCaptureHotkeyStoreKey);
 
             var translation = string.IsNullOrWhiteSpace(storedTranslation)
                 ? DefaultTranslationShortcut
                 : storedTranslation;
-            var processing = string.IsNullOrWhiteSpace(storedProcessing)
+            var screenCapture = string.IsNullOrWhiteSpace(storedScreenCapture)
                 ? DefaultScreenCaptureShortcut
-                : storedProcessing;
+                : storedScreenCapture;
 
             TranslationHotkey = translation;
-            ScreenCaptureHotkey = processing;
+            ScreenCaptureHotkey = screenCapture;
             _translationTrigger.UpdateTriggerCombo(translation);
-            _globalHotkeyService.UpdateScreenCaptureHotkey(processing);
+            _globalHotkeyService.UpdateScreenCaptureHotkey(screenCapture);
         }
         catch (Exception ex)
         {

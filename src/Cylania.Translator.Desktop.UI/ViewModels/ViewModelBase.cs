@@ -35,7 +35,7 @@ public abstract class ViewModelBase : ObservableObject
 
     protected static void PostToUiThread(Action action)
     {
-        var dispatcher = TryGetBackgroundThreadDispatcher();
+        var dispatcher = TryGetUiDispatcherOffUiThread();
         if (dispatcher is not null)
         {
             dispatcher.Invoke(action);
@@ -45,7 +45,7 @@ public abstract class ViewModelBase : ObservableObject
         action();
     }
 
-    private static Avalonia.Threading.Dispatcher? TryGetBackgroundThreadDispatcher()
+    private static Avalonia.Threading.Dispatcher? TryGetUiDispatcherOffUiThread()
     {
         try
         {

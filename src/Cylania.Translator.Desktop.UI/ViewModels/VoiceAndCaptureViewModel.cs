@@ -400,18 +400,18 @@ public sealed partial class VoiceAndCaptureViewModel : ViewModelBase, IDisposabl
 
         // De-capitalize the first letter when not at a sentence start, unless the recognized text
         // already has inline sentence punctuation (then respect whatever the engine produced).
-        var first = fresh || hasSentencePunct || !char.IsUpper(recognized[0])
+        var inserted = fresh || hasSentencePunct || !char.IsUpper(recognized[0])
             ? recognized
             : char.ToLowerInvariant(recognized[0]) + recognized[1..];
 
         // Pad inserted text with a leading/trailing space so adjacent words don't run together.
         // Padding is skipped when either side of the seam is already whitespace or there is no
         // text on that side.
-        var leadSpace  = prefix.Length > 0 && !char.IsWhiteSpace(prefix[^1]) && !char.IsWhiteSpace(first[0])  ? " " : "";
-        var trailSpace = suffix.Length > 0 && !char.IsWhiteSpace(suffix[0])  && !char.IsWhiteSpace(first[^1]) ? " " : "";
+        var leadSpace  = prefix.Length > 0 && !char.IsWhiteSpace(prefix[^1]) && !char.IsWhiteSpace(inserted[0])  ? " " : "";
+        var trailSpace = suffix.Length > 0 && !char.IsWhiteSpace(suffix[0])  && !char.IsWhiteSpace(inserted[^1]) ? " " : "";
 
-        var full = prefix + leadSpace + first + trailSpace + suffix;
-        var newCaretPos = prefix.Length + leadSpace.Length + first.Length;
+        var full = prefix + leadSpace + inserted + trailSpace + suffix;
+        var newCaretPos = prefix.Length + leadSpace.Length + inserted.Length;
         return new(full, newCaretPos);
     }
 

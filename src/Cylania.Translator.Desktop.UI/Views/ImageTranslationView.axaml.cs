@@ -61,7 +61,6 @@ public partial class ImageTranslationView : UserControl
             .Select(f => f.Path?.IsAbsoluteUri == true ? f.Path.LocalPath : null)
             .Where(p => p is not null)
             .Cast<string>()
-            .ToList()
             .Where(p => ImageTranslationViewModel.SupportedExtensions.Contains(Path.GetExtension(p), StringComparer.OrdinalIgnoreCase))
             .ToList();
 

@@ -237,8 +237,8 @@ public partial class MainWindow : Window
             Topmost = true;
             Activate();
 
-            if (DataContext is MainWindowViewModel mainWindow)
-                mainWindow.OpenSelectionTranslation(text);
+            if (DataContext is MainWindowViewModel mainVm)
+                mainVm.OpenSelectionTranslation(text);
 
             // Re-assert after a short delay in case focus drifted back.
             await Task.Delay(140);
@@ -249,9 +249,9 @@ public partial class MainWindow : Window
         catch (Exception ex)
         {
             _logger.LogWarning(ex, "Selection translation flow failed.");
-            if (DataContext is MainWindowViewModel mainWindow)
+            if (DataContext is MainWindowViewModel mainVm)
             {
-                mainWindow.Text.ErrorMessage = UIStrings.Get("VM_Main_SelectionTranslationFailed");
+                mainVm.Text.ErrorMessage = UIStrings.Get("VM_Main_SelectionTranslationFailed");
             }
         }
     }
@@ -265,7 +265,7 @@ public partial class MainWindow : Window
     private PixelPoint GetCursorPositionSafe()
     {
         var cursor = _windowFocus.GetCursorPosition();
-        return cursor.HasValue ? new PixelPoint(cursor.Value.Item1, cursor.Value.Item2) : default;
+        return cursor.HasValue ? new PixelPoint(cursor.Value.X, cursor.Value.Y) : default;
     }
 
     private void BringTranslatorToFront()

@@ -168,8 +168,7 @@ public partial class SettingsWindow : Window
 
         // First press → 1-second window to allow a doubled press
         CancelTimer();
-        var preview = modifiers + "+" + keyName;
-        tab.RecordingPreview = preview;
+        tab.RecordingPreview = modifiers + "+" + keyName;
         _lastKey = keyName;
         _lastModifiers = e.KeyModifiers;
         _lastKeyTime = now;
