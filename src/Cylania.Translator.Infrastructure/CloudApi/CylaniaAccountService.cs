@@ -38,17 +38,17 @@ internal sealed class CylaniaAccountService : IAccountService
         _localization = localization;
         _logger = logger;
 
-        var a = accountOptions.Value;
-        var trimmedBase = a.BillingApiBaseUrl.EndsWith('/')
-            ? a.BillingApiBaseUrl
-            : a.BillingApiBaseUrl + "/";
-        var rootAuthUrl = trimmedBase + "auth/";
-        _basicAuthHeader = a.BasicAuthToken;
+        var accountApi = accountOptions.Value;
+        var baseUrl = accountApi.BillingApiBaseUrl.EndsWith('/')
+            ? accountApi.BillingApiBaseUrl
+            : accountApi.BillingApiBaseUrl + "/";
+        var rootAuthUrl = baseUrl + "auth/";
+        _basicAuthHeader = accountApi.BasicAuthToken;
         _loginUrl = rootAuthUrl + "login";
         _registerUrl = rootAuthUrl + "registration";
         _logoutUrl = rootAuthUrl + "logout";
         _forgotUrl = rootAuthUrl + "password/forgot";
-        _userUrl = trimmedBase + "user";
+        _userUrl = baseUrl + "user";
     }
 
     public async Task<Result<UserProfile>> LoginAsync(string email, string password, CancellationToken ct = default)

@@ -275,10 +275,10 @@ internal sealed class CylaniaCloudProvider : ITranslationProvider, IDocumentTran
             }
             if (typeStr == TypeFinalResponse)
             {
-                if (root.TryGetProperty("result", out var result2)
-                    && result2.ValueKind == JsonValueKind.String)
+                if (root.TryGetProperty("result", out var finalResult)
+                    && finalResult.ValueKind == JsonValueKind.String)
                 {
-                    var resultPath = result2.GetString()!.Trim().TrimStart('/');
+                    var resultPath = finalResult.GetString()!.Trim().TrimStart('/');
                     if (!string.IsNullOrWhiteSpace(resultPath))
                         return $"{_options.DocumentDownloadBaseUrl}{resultPath}?reqId={Uri.EscapeDataString(reqId)}";
                 }

@@ -6,7 +6,7 @@ namespace Cylania.Translator.Infrastructure.CloudApi;
 /// <summary>
 /// Text-to-speech using the documented Garredex <c>textToSpeech</c> GET endpoint.
 /// <para>
-/// Call the API directly with <c>.NET.HttpClient</c> — no Garredex SDK is involved.
+/// Call the API directly with <c>HttpClient</c> — no Garredex SDK is involved.
 /// Endpoint, query parameters, and the MP3 byte response are defined by the HTTP API,
 /// not by Garredex's client library, so replacing that library would not remove this code.
 /// </para>

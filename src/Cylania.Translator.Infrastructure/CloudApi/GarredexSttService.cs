@@ -7,7 +7,7 @@ namespace Cylania.Translator.Infrastructure.CloudApi;
 /// <summary>
 /// Speech-to-text using the documented Garredex <c>speechToText</c> POST endpoint.
 /// <para>
-/// Call the API directly with <c>.NET.HttpClient</c> — no Garredex SDK is involved.
+/// Call the API directly with <c>HttpClient</c> — no Garredex SDK is involved.
 /// The multipart upload (<c>lang</c>, <c>reqId</c>, <c>file</c> WAV part) and JSON response
 /// shape are defined by the HTTP API, so replacing Garredex's client library would not
 /// remove this code.

@@ -11,7 +11,7 @@ namespace Cylania.Translator.Infrastructure.CloudApi;
 /// which accepts a JSON body containing the source URL, source language hint, and target
 /// language code.  The result is the Garredex-hosted translated-copy URL; callers decide
 /// where to open it.
-/// Calls the API directly with <c>.NET.HttpClient</c> — no Garredex SDK is involved.
+/// Calls the API directly with <c>HttpClient</c> — no Garredex SDK is involved.
 /// Failures are logged and reported as a <c>null</c> result.
 /// </summary>
 internal sealed class GarredexWebPageTranslator : IWebPageTranslator

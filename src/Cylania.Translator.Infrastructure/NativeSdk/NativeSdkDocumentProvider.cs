@@ -30,9 +30,7 @@ internal sealed class NativeSdkDocumentProvider : IDocumentTranslationProvider
         ct.ThrowIfCancellationRequested();
         progress?.Report(0);
 
-        var result = await Task.Run(() => TranslateDocumentCore(request, ct), ct);
-
-        return result;
+        return await Task.Run(() => TranslateDocumentCore(request, ct), ct);
     }
 
     private FileTranslationResult TranslateDocumentCore(FileTranslationRequest request, CancellationToken ct)

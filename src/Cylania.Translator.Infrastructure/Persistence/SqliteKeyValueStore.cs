@@ -29,8 +29,7 @@ internal sealed class SqliteKeyValueStore : IKeyValueStore
         await using var cmd = conn.CreateCommand();
         cmd.CommandText = "SELECT Value FROM AppKeyValue WHERE Key = @key";
         cmd.Parameters.AddWithValue("@key", key);
-        var result = await cmd.ExecuteScalarAsync(ct);
-        return result as string;
+        return await cmd.ExecuteScalarAsync(ct) as string;
     }
 
     public async Task SetAsync(string key, string value, CancellationToken ct = default)
