@@ -1,5 +1,5 @@
 /* Stand-in for the native l7x translation SDK shim (libl7x_api_core.so): the C API that
- * 002 NativeSdk calls (L7xNative). A model folder <from>_<to>/1/ holds dictionary.txt
+ * Cylania.Translator.NativeSdk calls (L7xNative). A model folder <from>_<to>/1/ holds dictionary.txt
  * ("source=target" per line, # comments); text and the text of .docx/.odt files are translated
  * word for word from it (unknown words kept). An empty licence key runs in evaluation mode;
  * every non-empty key is refused. The hardware id is derived from /etc/machine-id. */
