@@ -196,7 +196,7 @@ internal sealed class WindowsAudioRecorderService : IAudioRecorderService
         int dataHeaderOffset = -1;
         for (var i = 12; i + 8 <= raw.Length; i++)
         {
-            if (raw[i] == (byte)'d' && raw[i + 1] == (byte)'a' && raw[i + 2] == (byte)'t' && raw[i + 3] == (byte)'a')
+            if (raw[i] == 'd' && raw[i + 1] == 'a' && raw[i + 2] == 't' && raw[i + 3] == 'a')
             {
                 dataHeaderOffset = i;
                 break;

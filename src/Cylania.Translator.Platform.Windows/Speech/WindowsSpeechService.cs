@@ -39,7 +39,7 @@ internal sealed class WindowsSpeechService : ISpeechService, IDisposable
             // A missing voice pack is surfaced as a user-actionable exception
             // with a localized message.
             if (!TrySelectVoiceForLanguage(languageCode))
-                throw new Cylania.Translator.Application.Contracts.Platform.LanguagePackNotFoundException(
+                throw new LanguagePackNotFoundException(
                     languageCode,
                     _localization.Get("Feature_Tts"),
                     "ms-settings:speech",
